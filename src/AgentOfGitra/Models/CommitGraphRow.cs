@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace AgentOfGitra.Models;
+
+public sealed record CommitGraphRow(
+    CommitInfo Commit,
+    int Lane,
+    int Color,
+    int LaneCount,
+    IReadOnlyList<GraphSegment> Segments);

@@ -1,0 +1,9 @@
+namespace AgentOfGitra.Models;
+
+public enum DiffLineKind
+{
+    Context,
+    Added,
+    Removed,
+    NoNewline
+}

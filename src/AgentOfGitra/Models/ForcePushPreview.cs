@@ -1,0 +1,7 @@
+namespace AgentOfGitra.Models;
+
+public sealed record ForcePushPreview(
+    string Branch,
+    string Remote,
+    string RemoteRef,
+    string ExpectedHash);

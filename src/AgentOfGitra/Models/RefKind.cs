@@ -1,0 +1,9 @@
+namespace AgentOfGitra.Models;
+
+public enum RefKind
+{
+    Head,
+    LocalBranch,
+    RemoteBranch,
+    Tag
+}

@@ -1,0 +1,8 @@
+namespace AgentOfGitra.Models;
+
+public enum ResetMode
+{
+    Soft,
+    Mixed,
+    Hard
+}

@@ -1,0 +1,6 @@
+namespace AgentOfGitra.Models;
+
+public sealed record StashApplyResult(
+    bool IsSuccess,
+    bool HasConflicts,
+    string Message);

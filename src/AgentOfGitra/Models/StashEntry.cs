@@ -1,0 +1,7 @@
+namespace AgentOfGitra.Models;
+
+public sealed record StashEntry(
+    string Reference,
+    string CommitHash,
+    string CreatedAt,
+    string Message);

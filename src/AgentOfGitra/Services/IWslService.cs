@@ -1,0 +1,14 @@
+namespace AgentOfGitra.Services;
+
+internal interface IWslCommandRunner
+{
+    Task<WslCommandResult> RunAsync(
+        IReadOnlyList<string> arguments,
+        CancellationToken cancellationToken = default);
+}
+
+public interface IWslService
+{
+    Task<IReadOnlyList<string>> GetDistributionsAsync(
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,3 @@
+namespace AgentOfGitra.ViewModels;
+
+public sealed record ParentHashViewModel(string FullHash, string ShortHash);

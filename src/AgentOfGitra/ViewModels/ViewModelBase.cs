@@ -1,0 +1,3 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+namespace AgentOfGitra.ViewModels;
+public class ViewModelBase : ObservableObject;

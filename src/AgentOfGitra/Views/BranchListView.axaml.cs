@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace AgentOfGitra.Views;
+
+public partial class BranchListView : UserControl
+{
+    public BranchListView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace AgentOfGitra;
+
+internal static class WindowsTitleBarTheme
+{
+    public static void Apply(IntPtr windowHandle)
+    {
+        if (!OperatingSystem.IsWindows() || windowHandle == IntPtr.Zero)
+        {
+            return;
+        }
+
+        try
+        {
+            const int immersiveDarkMode = 1;
+            const int useImmersiveDarkMode = 20;
+            const int useImmersiveDarkModeLegacy = 19;
+            const int borderColorAttribute = 35;
+            const int captionColorAttribute = 36;
+
+            var useDark = immersiveDarkMode;
+            if (DwmSetWindowAttribute(
+                    windowHandle,
+                    useImmersiveDarkMode,
+                    ref useDark,
+                    sizeof(int)) != 0)
+            {
+                DwmSetWindowAttribute(
+                    windowHandle,
+                    useImmersiveDarkModeLegacy,
+                    ref useDark,
+                    sizeof(int));
+            }
+
+            var borderColor = 0x001B1C10; // BGR for #101C1B
+            var captionColor = 0x00E2E9DC; // BGR for #DCE9E2
+            DwmSetWindowAttribute(
+                windowHandle,
+                borderColorAttribute,
+                ref borderColor,
+                sizeof(int));
+            DwmSetWindowAttribute(
+                windowHandle,
+                captionColorAttribute,
+                ref captionColor,
+                sizeof(int));
+        }
+        catch (Exception exception) when (
+            exception is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // Older Windows builds simply keep the native title bar.
+        }
+    }
+
+    [DllImport("dwmapi.dll", ExactSpelling = true)]
+    private static extern int DwmSetWindowAttribute(
+        IntPtr hwnd,
+        int attribute,
+        ref int value,
+        int valueSize);
+}
