@@ -112,7 +112,7 @@ public sealed class RemoteService : GitServiceBase, IRemoteService
     {
         ValidateRemote(name, url);
         EnsureSuccess(await Git.RunAsync(repositoryPath, ["remote", "add", "--", name, url],
-            token: cancellationToken).ConfigureAwait(false), "Unable to add remote.");
+            cancellationToken: cancellationToken).ConfigureAwait(false), "Unable to add remote.");
     }
 
     public async System.Threading.Tasks.Task UpdateRemoteAsync(string repositoryPath, string oldName, string name,
@@ -122,10 +122,10 @@ public sealed class RemoteService : GitServiceBase, IRemoteService
         if (name != oldName)
         {
             EnsureSuccess(await Git.RunAsync(repositoryPath, ["remote", "rename", "--", oldName, name],
-                token: cancellationToken).ConfigureAwait(false), "Unable to rename remote.");
+                cancellationToken: cancellationToken).ConfigureAwait(false), "Unable to rename remote.");
         }
         var urlResult = await Git.RunAsync(repositoryPath, ["remote", "set-url", "--", name, url],
-            token: cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!urlResult.IsSuccess && name != oldName)
             throw new System.InvalidOperationException("Remote was renamed to '" + name + "', but its URL could not be updated: " +
                                        urlResult.StandardError.Trim());
@@ -136,7 +136,7 @@ public sealed class RemoteService : GitServiceBase, IRemoteService
         System.Threading.CancellationToken cancellationToken = default)
     {
         EnsureSuccess(await Git.RunAsync(repositoryPath, ["remote", "remove", "--", name],
-            token: cancellationToken).ConfigureAwait(false), "Unable to remove remote.");
+            cancellationToken: cancellationToken).ConfigureAwait(false), "Unable to remove remote.");
     }
 
     public System.Threading.Tasks.Task TestRemoteUrlAsync(string repositoryPath, string url,
@@ -158,7 +158,7 @@ public sealed class RemoteService : GitServiceBase, IRemoteService
         bool includeTags = false)
     {
         var current = await Git.RunAsync(repositoryPath, ["symbolic-ref", "--quiet", "--short", "HEAD"],
-            token: cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!current.IsSuccess || !string.Equals(current.StandardOutput.Trim(), branch, System.StringComparison.Ordinal))
             throw new System.InvalidOperationException("The current branch changed. Refresh and try publishing again.");
         var remotes = await GetRemotesAsync(repositoryPath, cancellationToken).ConfigureAwait(false);
@@ -202,7 +202,7 @@ public sealed class RemoteService : GitServiceBase, IRemoteService
     {
         var hash = branch.UpstreamHash;
         var currentResult = await Git.RunAsync(repositoryPath, ["symbolic-ref", "--quiet", "--short", "HEAD"],
-            token: cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
         if (currentResult.IsSuccess &&
             currentResult.StandardOutput.Trim() == branch.Name)
             throw new System.InvalidOperationException("The branch is now checked out. Refresh and try again.");

@@ -78,7 +78,7 @@ public sealed class RepositoryCloneService
         var location = GitRepositoryLocation.Parse(repositoryPath);
         var result = await _git.RunAsync(location.CanonicalPath,
             ["config", "--global", "--add", "safe.directory", location.GitWorkingPath],
-            token: token).ConfigureAwait(false);
+            cancellationToken: token).ConfigureAwait(false);
         if (!result.IsSuccess)
             throw new System.InvalidOperationException("Could not update Git's global safe.directory setting: " + result.StandardError.Trim());
     }

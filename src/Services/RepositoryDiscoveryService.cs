@@ -14,7 +14,7 @@ public sealed class RepositoryDiscoveryService : GitServiceBase, IRepositoryDisc
     {
         var requestedLocation = GitRepositoryLocation.Parse(path);
         var result = await Git.RunAsync(requestedLocation.CanonicalPath, ["rev-parse", "--show-toplevel"],
-            token: cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!result.IsSuccess)
         {
             if (result.StandardError.Contains("dubious ownership", System.StringComparison.OrdinalIgnoreCase))
@@ -41,7 +41,7 @@ public sealed class RepositoryDiscoveryService : GitServiceBase, IRepositoryDisc
     {
         var location = GitRepositoryLocation.Parse(path);
         EnsureSuccess(await Git.RunAsync(location.CanonicalPath, ["init"],
-            token: cancellationToken).ConfigureAwait(false), "Unable to initialize the repository.");
+            cancellationToken: cancellationToken).ConfigureAwait(false), "Unable to initialize the repository.");
         return await CreateEntryAsync(location.CanonicalPath, cancellationToken).ConfigureAwait(false);
     }
 

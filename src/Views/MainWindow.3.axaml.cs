@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    manager.Save(new GlobalIgnoreSettings(rules.Text ?? ""));
+                    manager.Save(new GlobalIgnoreSettings(rules.Text ?? "", true));
                     dialog.Close(true);
                 }
                 catch (Exception exception)

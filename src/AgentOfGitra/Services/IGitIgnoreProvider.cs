@@ -2,7 +2,7 @@ namespace AgentOfGitra.Services;
 
 public interface IGitIgnoreProvider
 {
-    Task<IGitIgnoreScope> PrepareAsync(
+    Task<IGitIgnoreScope?> PrepareAsync(
         string repositoryPath,
         GitCommandEnvironment environment,
         CancellationToken cancellationToken = default);

@@ -99,7 +99,7 @@ public sealed class StashService : GitServiceBase, IStashService
         if (result.IsSuccess)
         {
             return new StashApplyResult(
-                Success: true,
+                IsSuccess: true,
                 HasConflicts: false,
                 Message: result.StandardOutput.Trim());
         }
@@ -109,7 +109,7 @@ public sealed class StashService : GitServiceBase, IStashService
         if (after.Status.HasConflicts)
         {
             return new StashApplyResult(
-                Success: false,
+                IsSuccess: false,
                 HasConflicts: true,
                 Message: "The stash produced conflicts and was kept. Resolve conflicts before continuing.");
         }
@@ -138,9 +138,9 @@ public sealed class StashService : GitServiceBase, IStashService
         var fields = line.Split(FieldSeparator);
         return fields.Length >= 4
             ? new StashEntry(
-                StashReference: fields[0].Trim(),
+                Reference: fields[0].Trim(),
                 CommitHash: fields[1].Trim(),
-                Date: fields[2].Trim(),
+                CreatedAt: fields[2].Trim(),
                 Message: fields[3].Trim())
             : null;
     }

@@ -220,7 +220,7 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
                 NotifyResetPreviewChanged();
                 return;
             }
-            await _workspace.ResetAsync(_repositoryPath, SelectedResetMode.Mode, _resetPreview.SelectedCommitHash, _resetPreview.CurrentHeadHash, confirmed: true, allowDestructive: true, operation.Token);
+            await _workspace.ResetAsync(_repositoryPath, SelectedResetMode.Mode, _resetPreview.SelectedCommitHash, _resetPreview.CurrentHeadHash, confirmPublishedRewrite: true, confirmDiscardChanges: true, operation.Token);
             OperationStatus = "Selected commits were undone successfully.";
             ResetPendingReset();
             RepositoryChanged?.Invoke(this, EventArgs.Empty);
@@ -315,7 +315,7 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
         {
             var result = await _workspace.StartRebaseAsync(_repositoryPath, preview, confirmed, operation.Token);
             OperationStatus = result.Message;
-            if (result.Outcome != RebaseOutcome.Success) RecoveryRequested?.Invoke(this, EventArgs.Empty);
+            if (result.Outcome != RebaseOutcome.Completed) RecoveryRequested?.Invoke(this, EventArgs.Empty);
         }
         catch (OperationCanceledException)
         {
@@ -338,7 +338,7 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
         {
             var result = await _workspace.MoveToBranchAsync(_repositoryPath, preview, branchName, confirmed, operation.Token);
             OperationStatus = result.Message;
-            if (result.Outcome != RebaseOutcome.Success) RecoveryRequested?.Invoke(this, EventArgs.Empty);
+            if (result.Outcome != RebaseOutcome.Completed) RecoveryRequested?.Invoke(this, EventArgs.Empty);
         }
         catch (OperationCanceledException)
         {
@@ -361,7 +361,7 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
         {
             var result = await _workspace.CombineAsync(_repositoryPath, preview, message, confirmed, operation.Token);
             OperationStatus = result.Message;
-            if (result.Outcome != RebaseOutcome.Success) RecoveryRequested?.Invoke(this, EventArgs.Empty);
+            if (result.Outcome != RebaseOutcome.Completed) RecoveryRequested?.Invoke(this, EventArgs.Empty);
         }
         catch (OperationCanceledException)
         {
@@ -384,7 +384,7 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
         {
             var result = await _workspace.DeleteAsync(_repositoryPath, preview, confirmed, operation.Token);
             OperationStatus = result.Message;
-            if (result.Outcome != RebaseOutcome.Success) RecoveryRequested?.Invoke(this, EventArgs.Empty);
+            if (result.Outcome != RebaseOutcome.Completed) RecoveryRequested?.Invoke(this, EventArgs.Empty);
         }
         catch (OperationCanceledException)
         {

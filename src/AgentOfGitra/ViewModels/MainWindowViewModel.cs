@@ -67,16 +67,17 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         git.CommandCompleted += OnGitCommandCompleted;
     }
 
-    private MainWindowViewModel((RepositoryRegistry Registry, AccessProfileRegistry AccessRegistry, RepositoryWorkspaceService Workspace, IGitCliRunner Git) services)
-        : this(services.Registry, services.AccessRegistry, services.Workspace, services.Git)
+    private MainWindowViewModel((RepositoryRegistry Registry, AccessProfileRegistry AccessRegistry, RepositoryWorkspaceService Workspace, IGitCliRunner Git, GlobalIgnoreManager IgnoreManager) services)
+        : this(services.Registry, services.AccessRegistry, services.Workspace, services.Git, ignoreManager: services.IgnoreManager)
     {
     }
 
-    private static (RepositoryRegistry Registry, AccessProfileRegistry AccessRegistry, RepositoryWorkspaceService Workspace, IGitCliRunner Git) CreateDefaultServices()
+    private static (RepositoryRegistry Registry, AccessProfileRegistry AccessRegistry, RepositoryWorkspaceService Workspace, IGitCliRunner Git, GlobalIgnoreManager IgnoreManager) CreateDefaultServices()
     {
-        var git = new GitCliRunner();
+        var ignoreRegistry = new GlobalIgnoreRegistry();
+        var git = new GitCliRunner(new GlobalIgnoreProvider(ignoreRegistry, new GitCliRunner()));
         return (new RepositoryRegistry(), new AccessProfileRegistry(),
-            RepositoryServiceComposition.CreateWorkspace(git), git);
+            RepositoryServiceComposition.CreateWorkspace(git), git, new GlobalIgnoreManager(ignoreRegistry));
     }
 
     public AccessProfilesViewModel CreateAccessProfilesViewModel() => new(_accessRegistry, _accessStore);

@@ -70,7 +70,7 @@ public sealed class CommitCombineService(IGitCliRunner git, ICommitCombinePrevie
         bool inProgress = (await rebase.GetRebaseStateAsync(path, cancellationToken).ConfigureAwait(false)).IsInProgress;
         if (inProgress) {
             RepositorySnapshot snapshot = await workingTree.GetSnapshotAsync(path, cancellationToken).ConfigureAwait(false);
-            return new RebaseResult(snapshot.Status.HasConflicts ? RebaseOutcome.Paused : RebaseOutcome.Failed, snapshot.Status.HasConflicts ? "Resolve and stage conflicts, then continue or abort the operation." : "The operation is paused. Inspect the Git log, then continue or abort.");
+            return new RebaseResult(snapshot.Status.HasConflicts ? RebaseOutcome.Conflicts : RebaseOutcome.Paused, snapshot.Status.HasConflicts ? "Resolve and stage conflicts, then continue or abort the operation." : "The operation is paused. Inspect the Git log, then continue or abort.");
         }
         EnsureSuccess(result, "Unable to rewrite commits.");
         throw new System.Diagnostics.UnreachableException();
