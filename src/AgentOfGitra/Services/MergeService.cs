@@ -10,7 +10,7 @@ public sealed class MergeService(IGitCliRunner git, IWorkingTreeService workingT
     {
         if (string.IsNullOrWhiteSpace(targetBranch) || targetBranch.StartsWith('-'))
             throw new InvalidOperationException("Select a branch to merge.");
-        if ((await GetMergeStateAsync(repositoryPath, cancellationToken).ConfigureAwait(false)).IsInProgress)
+        if ((await GetMergeStateAsync(repositoryPath, cancellationToken).ConfigureAwait(false))!.IsInProgress)
             throw new InvalidOperationException("Finish or abort the current merge before starting another one.");
         var snapshot = await workingTree.GetSnapshotAsync(repositoryPath, cancellationToken).ConfigureAwait(false);
         if (snapshot.ChangedFiles.Any(file => !file.IsUntracked))

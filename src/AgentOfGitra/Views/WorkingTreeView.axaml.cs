@@ -147,7 +147,7 @@ public partial class WorkingTreeView : UserControl
         }
         catch (System.Exception ex)
         {
-            repository.OperationStatus = ex.Message;
+            repository.AccessStatus = ex.Message;
         }
     }
 }
