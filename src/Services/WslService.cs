@@ -40,6 +40,24 @@ public sealed class WslService : IWslService
         return ParseDistributions(result.StandardOutput);
     }
 
+    /// <summary>Checks that the distributions can be listed; off Windows, or when WSL is missing, it does nothing.</summary>
+    public async Task EnsureMultipleDistributionsAsync()
+    {
+        try { await GetDistributionsAsync().ConfigureAwait(false); }
+        catch (InvalidOperationException) { }
+    }
+
+    /// <summary>Checks that each distribution can run git, which WSL repositories need; failures are left to the git commands.</summary>
+    public async Task EnsureAgentOfGitraRepositoryAsync()
+    {
+        try
+        {
+            foreach (var distribution in await GetDistributionsAsync().ConfigureAwait(false))
+                await _runner.RunAsync(["--distribution", distribution, "--exec", "git", "--version"]).ConfigureAwait(false);
+        }
+        catch (InvalidOperationException) { }
+    }
+
     internal static IReadOnlyList<string> ParseDistributions(string output) =>
         output.Split(['\r', '\n', '\uFEFF'], StringSplitOptions.RemoveEmptyEntries)
             .Select(distribution => distribution.Trim())

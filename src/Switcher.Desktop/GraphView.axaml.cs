@@ -42,7 +42,7 @@ namespace AgentOfGitra.Views
             };
             searchBox.Bind(TextBox.TextProperty, new Binding("SearchQuery"));
             var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-            enterBinding.Bind(KeyBinding.CommandProperty, new Binding("SearchCommand"));
+            enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SearchCommand") { Source = searchBox });
             searchBox.KeyBindings.Add(enterBinding);
             searchGrid.Children.Add(searchBox);
 
@@ -64,7 +64,7 @@ namespace AgentOfGitra.Views
             };
             Grid.SetColumn(clearButton, 2);
             clearButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
-            clearButton.Bind(Visual.IsVisibleProperty, new Binding("CanClearSearch"));
+            clearButton.Bind(Visual.IsVisibleProperty, new Binding("HasSearchQuery"));
             searchGrid.Children.Add(clearButton);
 
             var cancelButton = new Button
@@ -74,8 +74,8 @@ namespace AgentOfGitra.Views
                 Content = "Cancel"
             };
             Grid.SetColumn(cancelButton, 3);
-            cancelButton.Bind(Button.CommandProperty, new Binding("CancelSearchCommand"));
-            cancelButton.Bind(Visual.IsVisibleProperty, new Binding("CanCancelSearch"));
+            cancelButton.Bind(Button.CommandProperty, new Binding("CancelOperationCommand"));
+            cancelButton.Bind(Visual.IsVisibleProperty, new Binding("CanCancelCurrentOperation"));
             searchGrid.Children.Add(cancelButton);
 
             var allBranchesBox = new CheckBox
@@ -86,7 +86,7 @@ namespace AgentOfGitra.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(allBranchesBox, 4);
-            allBranchesBox.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowAllBranches"));
+            allBranchesBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IncludeAllBranches"));
             searchGrid.Children.Add(allBranchesBox);
 
             var errorText = new TextBlock
@@ -96,7 +96,7 @@ namespace AgentOfGitra.Views
                 FontSize = 12D
             };
             Grid.SetRow(errorText, 1);
-            errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("OperationStatus"));
             headerGrid.Children.Add(errorText);
 
             var headerText = new TextBlock
@@ -106,7 +106,7 @@ namespace AgentOfGitra.Views
                 FontSize = 12D
             };
             Grid.SetRow(headerText, 1);
-            headerText.Bind(TextBlock.TextProperty, new Binding("HeaderText"));
+            headerText.Bind(TextBlock.TextProperty, new Binding("SearchSummary"));
             headerGrid.Children.Add(headerText);
 
             var actionsGrid = new Grid
@@ -295,42 +295,42 @@ namespace AgentOfGitra.Views
                 SelectionMode = SelectionMode.Multiple
             };
             historyList.Bind(ItemsControl.ItemsSourceProperty, new Binding("GraphRows"));
-            historyList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedCommit"));
+            historyList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedRow"));
             historyList.SelectionChanged += OnHistorySelectionChanged;
             historyList.PointerPressed += OnHistoryPointerPressed;
-            historyList.Bind(Visual.IsVisibleProperty, new Binding("HasGraphRows"));
+            historyList.Bind(Visual.IsVisibleProperty, new Binding("HasCommits"));
 
             var contextMenu = new ContextMenu();
             historyList.ContextMenu = contextMenu;
 
             var createTagItem = new MenuItem { Header = "Create tag…" };
             createTagItem.Click += OnCreateTag;
-            createTagItem.Bind(InputElement.IsEnabledProperty, new Binding("HasSelectedCommit"));
+            createTagItem.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewRename"));
             contextMenu.Items.Add(createTagItem);
 
             var combineItem = new MenuItem { Header = "Combine selected commits…" };
             combineItem.Click += OnCombineSelected;
-            combineItem.Bind(InputElement.IsEnabledProperty, new Binding("CanCombineSelectedCommits"));
+            combineItem.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewCombine"));
             contextMenu.Items.Add(combineItem);
 
             var renameItem = new MenuItem { Header = "Edit commit message…" };
             renameItem.Click += OnRenameSelected;
-            renameItem.Bind(InputElement.IsEnabledProperty, new Binding("HasSelectedCommit"));
+            renameItem.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewRename"));
             contextMenu.Items.Add(renameItem);
 
             var deleteItem = new MenuItem { Header = "Delete commit…" };
             deleteItem.Click += OnDeleteSelected;
-            deleteItem.Bind(InputElement.IsEnabledProperty, new Binding("HasSelectedCommit"));
+            deleteItem.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewRename"));
             contextMenu.Items.Add(deleteItem);
 
             var moveItem = new MenuItem { Header = "Move to new branch…" };
             moveItem.Click += OnMoveSelected;
-            moveItem.Bind(InputElement.IsEnabledProperty, new Binding("CanMoveSelectedCommits"));
+            moveItem.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewMove"));
             contextMenu.Items.Add(moveItem);
 
             var rebaseItem = new MenuItem { Header = "Rebase current branch onto this commit…" };
             rebaseItem.Click += OnRebaseSelected;
-            rebaseItem.Bind(InputElement.IsEnabledProperty, new Binding("HasSelectedCommit"));
+            rebaseItem.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewRename"));
             contextMenu.Items.Add(rebaseItem);
 
             contextMenu.Items.Add(new Separator());
@@ -440,8 +440,8 @@ namespace AgentOfGitra.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            emptyText.Bind(TextBlock.TextProperty, new Binding("EmptyStateText"));
-            emptyText.Bind(Visual.IsVisibleProperty, new Binding("ShowEmptyState"));
+            emptyText.Bind(TextBlock.TextProperty, new Binding("EmptyCommitsMessage"));
+            emptyText.Bind(Visual.IsVisibleProperty, new Binding("HasNoCommits"));
             listHost.Children.Add(emptyText);
 
             var loadingBar = new ProgressBar
@@ -468,7 +468,7 @@ namespace AgentOfGitra.Views
                 BorderThickness = new Thickness(1, 1, 1, 1)
             };
             Grid.SetRow(detailBorder, 2);
-            detailBorder.Bind(Visual.IsVisibleProperty, new Binding("CommitDetail.HasCommit"));
+            detailBorder.Bind(Visual.IsVisibleProperty, new Binding("CommitDetail.IsVisible"));
             layoutGrid.Children.Add(detailBorder);
 
             var detailView = new CommitDetailView();

@@ -23,17 +23,17 @@ public partial class MainWindow : Window
       string oldName = remote.Name;
       bool busy = false;
       var cancellation = new CancellationTokenSource();
-      var profiles = new ComboBox { ItemsSource = _settings.Settings.AccessProfiles, ItemTemplate = new FuncDataTemplate<AccessProfile>((item, _) => new TextBlock { Text = item?.Name }) };
-      var account = (oldName == "origin" || oldName == "upstream") ? repository.PrimaryAccess : null;
+      var profiles = new ComboBox { ItemsSource = repository.AccessProfiles, ItemTemplate = new FuncDataTemplate<AccessProfile>((item, _) => new TextBlock { Text = item?.Name }) };
+      var account = (oldName == "origin" || oldName == "upstream") ? repository.ProfileForRemote(oldName) : null;
       if (account != null)
       {
         profiles.IsEnabled = false;
-        profiles.SelectedItem = _settings.Settings.AccessProfiles.FirstOrDefault(x => x.Name == account.ProfileName);
+        profiles.SelectedItem = account;
       }
       else
       {
-        var selectedId = remote.AccessProfileId ?? repository.Service.ReadRepositoryConfig().DefaultAccessProfileId;
-        profiles.SelectedItem = _settings.Settings.AccessProfiles.FirstOrDefault(x => x.Id == selectedId);
+        var selectedId = remote.AccessProfileId ?? repository.ProfileForRemote(null)?.Id;
+        profiles.SelectedItem = repository.AccessProfiles.FirstOrDefault(x => x.Id == selectedId);
       }
       var name = new TextBox { Text = remote.Name };
       var url = new TextBox { Text = remote.Url };
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         panel.Children.Add(new Border {
           Background = Brush.Parse("#243237"), BorderBrush = Brush.Parse("#35505A"), BorderThickness = new Thickness(1),
           CornerRadius = new CornerRadius(8), Padding = new Thickness(12),
-          Child = new TextBlock { Text = $"This remote is managed by {account.DisplayName} and uses {account.ProfileName}. Its public non-secret configuration and private credentials are the same values shown in the repository menu and access settings.", TextWrapping = TextWrapping.Wrap }
+          Child = new TextBlock { Text = $"This remote is managed by {account.Name} and uses {account.Name}. Its public non-secret configuration and private credentials are the same values shown in the repository menu and access settings.", TextWrapping = TextWrapping.Wrap }
         });
       }
       panel.Children.Add(profiles);
@@ -76,12 +76,12 @@ public partial class MainWindow : Window
       {
         if (testing)
         {
-          await repository.TestRemoteUrlAsync((url.Text ?? "").Trim(), profile, cancellation.Token);
+          await repository.TestRemoteConnectionAsync((url.Text ?? "").Trim(), profile, cancellation.Token);
           status.Foreground = Brush.Parse("#A8D975");
           status.Text = "Connection successful.";
           return;
         }
-        await repository.SaveRemoteAsync(oldName, (name.Text ?? "").Trim(), (url.Text ?? "").Trim(), profile, cancellation.Token);
+        await repository.EditRemoteAsync(oldName, (name.Text ?? "").Trim(), (url.Text ?? "").Trim(), profile, cancellation.Token);
         busy = false;
         dialog.Close();
       }
@@ -161,14 +161,14 @@ public partial class MainWindow : Window
 
     private async void OnCloneRepositoryClicked(object? sender, RoutedEventArgs e)
     {
-      var vm = _vm;
+      if (DataContext is not MainWindowViewModel vm) return;
       bool running = false;
       var cts = new CancellationTokenSource();
       var source = new TextBox { Watermark = "Repository URL" };
       var parent = new TextBox { Watermark = "Destination folder" };
       var browse = PrimaryButton("Browse…");
       var name = new TextBox { Watermark = "Folder name" };
-      var profiles = new ComboBox { ItemsSource = _settings.Settings.AccessProfiles, SelectedItem = _settings.Settings.AccessProfiles.FirstOrDefault(), ItemTemplate = new FuncDataTemplate<AccessProfile>((item, _) => new TextBlock { Text = item?.Name }) };
+      var profiles = new ComboBox { ItemsSource = vm.CloneProfiles, SelectedItem = vm.CloneProfiles.FirstOrDefault(), ItemTemplate = new FuncDataTemplate<AccessProfile>((item, _) => new TextBlock { Text = item?.Name }) };
       var progress = new ProgressBar { IsIndeterminate = true, IsVisible = false };
       var error = new TextBlock { Foreground = Brush.Parse("#FF8F80"), TextWrapping = TextWrapping.Wrap };
       var cancel = PrimaryButton("Cancel");
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
 
     private async Task ShowGlobalIgnorePreferenceDialogAsync(GlobalIgnoreManager manager)
     {
-      var enabled = new CheckBox { Content = "Use the global ignore list", IsChecked = _settings.Settings.UseGlobalIgnoreList };
+      var enabled = new CheckBox { Content = "Use the global ignore list", IsChecked = manager.Rules.Length > 0 };
       var rules = new TextBox { AcceptsReturn = true, Text = manager.Rules, MinHeight = 180, MaxHeight = 320, TextWrapping = TextWrapping.NoWrap };
       var error = new TextBlock { Foreground = Brush.Parse("#FF8F80"), TextWrapping = TextWrapping.Wrap };
       var save = PrimaryButton("Save", primary: true);

@@ -117,7 +117,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task<bool> ShowBranchDialog(string title, System.Collections.Generic.IEnumerable<Control> content, string confirmText)
+    internal async System.Threading.Tasks.Task<bool> ShowBranchDialog(string title, System.Collections.Generic.IEnumerable<Control> content, string confirmText)
     {
         var dialog = new Window { Title = title, Width = 420, SizeToContent = SizeToContent.Height, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Avalonia.Media.Brush.Parse("#080E0D") };
         var panel = new StackPanel { Margin = new Avalonia.Thickness(18), Spacing = 12 };
@@ -143,15 +143,15 @@ public partial class MainWindow : Window
         return await dialog.ShowDialog<bool>(this);
     }
 
-    private async System.Threading.Tasks.Task PushFromDialogAsync(RepositoryViewModel repository)
+    internal async System.Threading.Tasks.Task ShowPushForRepositoryAsync(RepositoryViewModel repository)
     {
-        if (!repository.CanPushOrPublish)
+        if (!repository.CanPush)
             return;
 
         _branchDialogOpen = true;
         try
         {
-            var branch = repository.Branch;
+            var branch = repository.BranchName;
             var upstream = repository.Upstream;
             if (upstream is not null)
             {

@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -87,7 +88,7 @@ public partial class MainWindow : Window
 
     var cloneButton = ToolbarIconButton("Clone repository", "Clone repository",
       "M4,11 C2,11 1,9.8 1,8.2 C1,6.7 2.2,5.5 3.7,5.4 C4.2,3.4 5.9,2 8,2 C10.4,2 12.2,3.8 12.4,6 C14,6 15,7.1 15,8.5 C15,10 13.9,11 12.5,11 L11.5,11 L11.5,9.7 L12.5,9.7 C13.2,9.7 13.7,9.2 13.7,8.5 C13.7,7.8 13.1,7.3 12.4,7.3 L11.1,7.3 L11.1,6.5 C11.1,4.7 9.8,3.3 8,3.3 C6.3,3.3 5,4.5 4.8,6.1 L4.7,6.7 L4,6.7 C3,6.7 2.3,7.3 2.3,8.2 C2.3,9.1 3,9.7 4,9.7 L4.5,9.7 L4.5,11 Z M7.3,7 L8.7,7 L8.7,12 L10.2,10.5 L11.2,11.5 L8,14.7 L4.8,11.5 L5.8,10.5 L7.3,12 Z");
-    cloneButton.Click += CloneRepository;
+    cloneButton.Click += OnCloneRepositoryClicked;
     cloneButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
     repositoryActions.Children.Add(cloneButton);
 
@@ -161,7 +162,7 @@ public partial class MainWindow : Window
     globalActions.Children.Add(searchButton);
 
     var ignoreButton = ToolbarTextButton("Ignore", "Gitra global ignore rules");
-    ignoreButton.Click += OpenGlobalIgnoreSettings;
+    ignoreButton.Click += Configuration;
     globalActions.Children.Add(ignoreButton);
 
     var commandLogButton = ToolbarIconButton("Git command log", "Git command log",
@@ -206,8 +207,8 @@ public partial class MainWindow : Window
     {
       Background = Brushes.Transparent,
       BorderThickness = new Thickness(0),
-      ItemsPanel = new FuncTemplate<Panel?>(BuildRepositoryTabPanel),
-      ItemTemplate = new FuncDataTemplate<RepositoryViewModel>((_, _) => BuildRepositoryTabTemplate())
+      ItemsPanel = HorizontalItemsPanel,
+      ItemTemplate = new FuncDataTemplate<RepositoryViewModel>((_, _) => BuildRepositoryTabHeader())
     };
     nameScope.Register("RepositoryTabList", RepositoryTabList);
     RepositoryTabList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Repositories"));
@@ -253,7 +254,7 @@ public partial class MainWindow : Window
 
     var repositoryContent = new ContentControl
     {
-      ContentTemplate = new FuncDataTemplate<RepositoryViewModel>((_, _) => BuildRepositoryContentTemplate())
+      ContentTemplate = new FuncDataTemplate<RepositoryViewModel>((_, _) => (Control)XamlClosure_9.Build_4(new TemplateServices(this)))
     };
     Grid.SetRow(repositoryContent, 1);
     repositoryContent.Bind(ContentControl.ContentProperty, new Binding("SelectedRepository"));

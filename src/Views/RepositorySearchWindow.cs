@@ -18,6 +18,35 @@ public sealed class RepositorySearchWindow : Window
     private readonly ListBox _results;
     private readonly Button _favorite;
 
+    public RepositorySearchWindow(MainWindowViewModel viewModel)
+    {
+        _viewModel = viewModel;
+        Title = "Find repository";
+        Width = 640;
+        Height = 460;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = Brush.Parse("#080E0D");
+        _query = new TextBox { Watermark = "Search by name, path, tag or workspace" };
+        _results = new ListBox { ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RepositorySearchResult>(BuildResultItem) };
+        _favorite = new Button();
+        var open = new Button { Content = "Open" };
+        var cancel = new Button { Content = "Cancel" };
+        _query.TextChanged += OnQueryTextChanged;
+        _results.SelectionChanged += OnResultsSelectionChanged;
+        _results.DoubleTapped += OnResultsDoubleTapped;
+        _favorite.Click += OnFavoriteClick;
+        open.Click += OnOpenClick;
+        cancel.Click += OnCancelClick;
+        KeyDown += OnSearchKeyDown;
+        Opened += OnWindowOpened;
+        var buttons = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Children = { _favorite, cancel, open } };
+        var layout = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto"), RowSpacing = 10, Margin = new Thickness(16), Children = { _query, _results, buttons } };
+        Grid.SetRow(_results, 1);
+        Grid.SetRow(buttons, 2);
+        Content = layout;
+        RefreshResults();
+    }
+
     private void RefreshResults(RepositoryViewModel? selected = null)
     {
         selected ??= (_results.SelectedItem as RepositorySearchResult)?.Repository;

@@ -15,7 +15,7 @@ namespace AgentOfGitra.Views
 {
     public partial class WorkingTreeView : UserControl
     {
-        private Control BuildFileListItem()
+        private Control BuildFileListItem(string visual)
         {
             var row = new Grid
             {
@@ -30,9 +30,9 @@ namespace AgentOfGitra.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            status.Bind(TextBlock.TextProperty, new Binding("Status.Symbol"));
-            status.Bind(TextBlock.ForegroundProperty, new Binding("Status.Brush"));
-            status.Bind(ToolTip.TipProperty, new Binding("Status.Description"));
+            status.Bind(TextBlock.TextProperty, new Binding(visual + ".Symbol"));
+            status.Bind(TextBlock.ForegroundProperty, new Binding(visual + ".Color"));
+            status.Bind(ToolTip.TipProperty, new Binding(visual + ".Description"));
             row.Children.Add(status);
 
             var path = new TextBlock
@@ -65,9 +65,9 @@ namespace AgentOfGitra.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            status.Bind(TextBlock.TextProperty, new Binding("Status.Symbol"));
-            status.Bind(TextBlock.ForegroundProperty, new Binding("Status.Brush"));
-            status.Bind(ToolTip.TipProperty, new Binding("Status.Description"));
+            status.Bind(TextBlock.TextProperty, new Binding("StatusVisual.Symbol"));
+            status.Bind(TextBlock.ForegroundProperty, new Binding("StatusVisual.Color"));
+            status.Bind(ToolTip.TipProperty, new Binding("StatusVisual.Description"));
             status.Bind(Visual.IsVisibleProperty, new Binding("!IsDirectory"));
             row.Children.Add(status);
 

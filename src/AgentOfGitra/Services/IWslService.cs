@@ -11,4 +11,8 @@ public interface IWslService
 {
     Task<IReadOnlyList<string>> GetDistributionsAsync(
         CancellationToken cancellationToken = default);
+
+    Task EnsureMultipleDistributionsAsync();
+
+    Task EnsureAgentOfGitraRepositoryAsync();
 }

@@ -33,7 +33,7 @@ public sealed partial class CommitCombineDialogViewModel : ViewModelBase
     private CommitCombineItem? selectedCommit;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasValidMessage))]
+    [NotifyPropertyChangedFor(nameof(HasValidMessage), nameof(CanCombine))]
     private string message = string.Empty;
 
     partial void OnSelectedCommitChanged(CommitCombineItem? value)
@@ -42,5 +42,17 @@ public sealed partial class CommitCombineDialogViewModel : ViewModelBase
             Message = value.Message;
     }
     public bool HasValidMessage => !string.IsNullOrWhiteSpace(Message);
+
+    /// <summary>Published history may be rewritten only once this is set.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanCombine))]
+    private bool acknowledged;
+
+    public bool CanCombine => HasValidMessage && (!HasPublishedRefs || Acknowledged);
+
+    public int SelectedMessageIndex
+    {
+        set => SelectedCommit = value >= 0 && value < Commits.Count ? Commits[value] : SelectedCommit;
+    }
 
 }

@@ -266,7 +266,7 @@ public partial class MainWindow : Window
         input.TextChanged += (_, _) =>
         {
             panel.Children.Clear();
-            current = AutocompletePopup.Matches(input.Text, branches.LocalBranches);
+            current = branches.GetBranchNameSuggestions(input.Text ?? string.Empty).ToArray();
             foreach (string match in current)
             {
                 var row = new Border

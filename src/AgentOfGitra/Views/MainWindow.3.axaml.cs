@@ -199,7 +199,7 @@ namespace AgentOfGitra.Views
                     FontSize = 12
                 };
                 Grid.SetRow(refFilterBox, 1);
-                refFilterBox.Bind(TextBox.TextProperty, new Binding("WorkingTree.RefFilterText"));
+                refFilterBox.Bind(TextBox.TextProperty, new Binding("Branches.BranchSearchQuery"));
                 sidebarGrid.Children.Add(refFilterBox);
 
                 var refFilterInfoText = new TextBlock
@@ -211,8 +211,8 @@ namespace AgentOfGitra.Views
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
                 Grid.SetRow(refFilterInfoText, 2);
-                refFilterInfoText.Bind(TextBlock.TextProperty, new Binding("WorkingTree.RefFilterText"));
-                refFilterInfoText.Bind(Visual.IsVisibleProperty, new Binding("WorkingTree.HasRefFilter"));
+                refFilterInfoText.Bind(TextBlock.TextProperty, new Binding("Branches.BranchSearchQuery"));
+                refFilterInfoText.Bind(Visual.IsVisibleProperty, new Binding("Branches.HasBranchSearchQuery"));
                 sidebarGrid.Children.Add(refFilterInfoText);
 
                 var refsLayout = new PanelLayoutGrid
@@ -251,8 +251,8 @@ namespace AgentOfGitra.Views
                 localBranchTree.Bind(Visual.IsVisibleProperty, new Binding("IsChecked") { Source = localRefsToggle });
                 ScrollViewer.SetHorizontalScrollBarVisibility(localBranchTree, ScrollBarVisibility.Auto);
                 ScrollViewer.SetVerticalScrollBarVisibility(localBranchTree, ScrollBarVisibility.Auto);
-                localBranchTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("WorkingTree.LocalBranchTree"));
-                localBranchTree.Bind(TreeView.SelectedItemProperty, new Binding("WorkingTree.SelectedLocalBranch"));
+                localBranchTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Branches.LocalBranchTree"));
+                localBranchTree.Bind(TreeView.SelectedItemProperty, new Binding("Branches.SelectedBranchNode"));
                 localBranchTree.Background = new ImmutableSolidColorBrush(16777215u);
                 localBranchTree.BorderThickness = new Thickness(0);
                 localBranchTree.PointerPressed += root.OnBranchPointerPressed;
@@ -267,7 +267,7 @@ namespace AgentOfGitra.Views
                 localBranchMenu.Items.Add(CreateMenuItem("Delete branch…", root.DeleteBranch));
                 localBranchTree.ContextMenu = localBranchMenu;
                 localBranchTree.Styles.Add(CreateRefItemStyle());
-                localBranchTree.ItemTemplate = CreateRefTemplate(Build_5);
+                localBranchTree.ItemTemplate = CreateRefTemplate(_ => root.CreateLocalBranchItemTemplate().Build(null)!);
                 localGrid.Children.Add(localBranchTree);
 
                 var localRemoteSplitter = new GridSplitter
@@ -308,7 +308,7 @@ namespace AgentOfGitra.Views
                 ScrollViewer.SetHorizontalScrollBarVisibility(remoteBranchTree, ScrollBarVisibility.Auto);
                 ScrollViewer.SetVerticalScrollBarVisibility(remoteBranchTree, ScrollBarVisibility.Auto);
                 remoteBranchTree.Bind(Visual.IsVisibleProperty, new Binding("IsChecked") { Source = remoteRefsToggle });
-                remoteBranchTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("WorkingTree.RemoteBranchTree"));
+                remoteBranchTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Branches.RemoteBranchTree"));
                 remoteBranchTree.Background = new ImmutableSolidColorBrush(16777215u);
                 remoteBranchTree.BorderThickness = new Thickness(0);
                 var remoteBranchMenu = new ContextMenu();
@@ -321,7 +321,7 @@ namespace AgentOfGitra.Views
                 remoteBranchMenu.Items.Add(CreateMenuItem("Delete branch…", root.DeleteRemoteBranch));
                 remoteBranchTree.ContextMenu = remoteBranchMenu;
                 remoteBranchTree.Styles.Add(CreateRefItemStyle());
-                remoteBranchTree.ItemTemplate = CreateRefTemplate(Build_6);
+                remoteBranchTree.ItemTemplate = CreateRefTemplate(_ => root.CreateRemoteBranchItemTemplate().Build(null)!);
                 remoteGrid.Children.Add(remoteBranchTree);
 
                 var remoteTagSplitter = new GridSplitter
@@ -347,11 +347,11 @@ namespace AgentOfGitra.Views
                 tagTree.Bind(Visual.IsVisibleProperty, new Binding("IsChecked") { Source = tagRefsToggle });
                 ScrollViewer.SetHorizontalScrollBarVisibility(tagTree, ScrollBarVisibility.Auto);
                 ScrollViewer.SetVerticalScrollBarVisibility(tagTree, ScrollBarVisibility.Auto);
-                tagTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("WorkingTree.TagTree"));
+                tagTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Branches.TagTree"));
                 tagTree.Background = new ImmutableSolidColorBrush(16777215u);
                 tagTree.BorderThickness = new Thickness(0);
                 tagTree.Styles.Add(CreateRefItemStyle());
-                tagTree.ItemTemplate = CreateRefTemplate(Build_7);
+                tagTree.ItemTemplate = CreateRefTemplate(_ => root.CreatePlainBranchItemTemplate().Build(null)!);
                 tagGrid.Children.Add(tagTree);
 
                 var sidebarSplitter = new GridSplitter

@@ -45,8 +45,8 @@ namespace AgentOfGitra.Views
                 };
                 Grid.SetColumn(name, 1);
                 name.Bind(TextBlock.TextProperty, new Binding("Name"));
-                name.Bind(Visual.OpacityProperty, new Binding("NameOpacity"));
-                name.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+                name.Bind(Visual.OpacityProperty, new Binding("BranchOpacity"));
+                name.Bind(ToolTip.TipProperty, new Binding("TrackingHint"));
                 grid.Children.Add(name);
 
                 var aheadBehind = new TextBlock
@@ -57,7 +57,7 @@ namespace AgentOfGitra.Views
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 Grid.SetColumn(aheadBehind, 2);
-                aheadBehind.Bind(TextBlock.TextProperty, new Binding("AheadBehindText"));
+                aheadBehind.Bind(TextBlock.TextProperty, new Binding("TrackingSummary"));
                 ToolTip.SetTip(aheadBehind, "Behind ↓ / ahead ↑ relative to locally known upstream");
                 grid.Children.Add(aheadBehind);
 

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -13,6 +15,9 @@ public partial class WorkingTreeView : UserControl
     public WorkingTreeView()
     {
         InitializeComponent();
+        UnstagedList.ItemTemplate = new FuncDataTemplate<ChangedFileViewModel>((_, _) => BuildFileListItem("UnstagedVisual"));
+        StagedList.ItemTemplate = new FuncDataTemplate<ChangedFileViewModel>((_, _) => BuildFileListItem("StagedVisual"));
+        UnstagedTree.ItemTemplate = new FuncTreeDataTemplate<FileTreeNodeViewModel>((_, _) => BuildFileTreeItem(), node => node.Children);
     }
 
     private async void StageCurrentFile(object? sender, RoutedEventArgs e)
@@ -82,11 +87,11 @@ public partial class WorkingTreeView : UserControl
         discard.Click += async (_, _) =>
         {
             var paths = string.Join("\n", discardFiles.Select(item => item.Path));
-            var confirmed = await window.ShowBranchDialog("Discard changes", new TextBlock
+            var confirmed = await window.ShowBranchDialog("Discard changes", [new TextBlock
             {
                 Text = "Discard unstaged changes? Staged changes are kept. Untracked files will be permanently deleted.\n\n" + paths,
                 TextWrapping = Avalonia.Media.TextWrapping.Wrap
-            }, "Discard");
+            }], "Discard");
             if (confirmed)
             {
                 await workingTree.DiscardFilesAsync(discardFiles);

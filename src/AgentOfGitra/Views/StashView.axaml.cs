@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace AgentOfGitra.Views;
+
+public partial class StashView : UserControl
+{
+    public StashView() => InitializeComponent();
+}
