@@ -129,6 +129,25 @@ namespace AgentOfGitra.Views
             };
             actionsGrid.Children.Add(actionsExpander);
 
+            var cherryPickButton = new Button { Padding = new Thickness(8, 4, 8, 4) };
+            cherryPickButton.Bind(Button.CommandProperty, new Binding("CherryPickCommand"));
+            cherryPickButton.Bind(ContentControl.ContentProperty, new Binding("CherryPickButtonText"));
+            actionsPanel.Children.Add(cherryPickButton);
+            var cherryPickPrompt = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 12D };
+            cherryPickPrompt.Bind(TextBlock.TextProperty, new Binding("CherryPickPrompt"));
+            actionsPanel.Children.Add(cherryPickPrompt);
+            var resetModeBox = new ComboBox();
+            resetModeBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ResetModes"));
+            resetModeBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedResetMode"));
+            actionsPanel.Children.Add(resetModeBox);
+            var resetButton = new Button { Padding = new Thickness(8, 4, 8, 4) };
+            resetButton.Bind(Button.CommandProperty, new Binding("ResetCommand"));
+            resetButton.Bind(ContentControl.ContentProperty, new Binding("ResetButtonText"));
+            actionsPanel.Children.Add(resetButton);
+            var resetPrompt = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 12D };
+            resetPrompt.Bind(TextBlock.TextProperty, new Binding("ResetPrompt"));
+            actionsPanel.Children.Add(resetPrompt);
+
             var gitCommandBox = new ComboBox();
             gitCommandBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("GitCommands"));
             gitCommandBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedGitCommand"));

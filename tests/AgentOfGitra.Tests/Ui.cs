@@ -69,7 +69,7 @@ internal static class Ui
     public static async Task<Window> DialogAsync(this Window owner, string title)
     {
         await UntilAsync(() => owner.OwnedWindows.Any(window => window.Title == title && window.IsVisible));
-        var dialog = owner.OwnedWindows.Last(window => window.Title == title);
+        var dialog = owner.OwnedWindows.Last(window => window.Title == title && window.IsVisible);
         await UntilAsync(() => dialog.All<Button>().Any());
         return dialog;
     }

@@ -184,12 +184,16 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
             if (!await RefreshStatusCoreAsync(cancellationToken)) return;
             var remotes = await _workspace.GetRemotesAsync(Path, cancellationToken);
             SetRemoteChoices(remotes);
+            // A refresh clears each part's status; the last operation's message stays until the next operation.
+            var branches = (Branches.OperationStatus, Branches.OperationIsError);
+            var stashes = (Stashes.OperationStatus, Stashes.OperationIsError);
+            var history = (History.OperationStatus, History.OperationIsError);
             if (!ReferenceEquals(source, Branches)) await Branches.RefreshAsync(cancellationToken);
             if (!ReferenceEquals(source, Stashes)) await Stashes.RefreshAsync(cancellationToken);
-            var (historyStatus, historyError) = (History.OperationStatus, History.OperationIsError);
             await History.RefreshAsync(cancellationToken);
-            if (ReferenceEquals(source, History) && History.OperationStatus.Length == 0)
-                (History.OperationStatus, History.OperationIsError) = (historyStatus, historyError);
+            if (Branches.OperationStatus.Length == 0) (Branches.OperationStatus, Branches.OperationIsError) = branches;
+            if (Stashes.OperationStatus.Length == 0) (Stashes.OperationStatus, Stashes.OperationIsError) = stashes;
+            if (History.OperationStatus.Length == 0) (History.OperationStatus, History.OperationIsError) = history;
         }
         finally
         {
