@@ -404,7 +404,11 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
 
     private void SetRemoteChoices(IReadOnlyList<string> remotes)
     {
-        if (remotes.SequenceEqual(RemoteChoices)) return;
+        if (remotes.SequenceEqual(RemoteChoices))
+        {
+            _ = LoadRemoteUrlAsync(SelectedRemote);
+            return;
+        }
         var selected = SelectedRemote;
         RemoteChoices.Clear();
         foreach (var remote in remotes) RemoteChoices.Add(remote);

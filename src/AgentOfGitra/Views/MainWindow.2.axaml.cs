@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             save.Click += async (_, _) =>
             {
                 busy = true; save.IsEnabled = false; test.IsEnabled = false;
-                try { if (oldName is null) await repository.AddRemoteAsync(name.Text ?? string.Empty, url.Text ?? string.Empty, profiles.SelectedItem as AccessProfile, cts.Token); else await repository.EditRemoteAsync(oldName, name.Text ?? string.Empty, url.Text ?? string.Empty, profiles.SelectedItem as AccessProfile, cts.Token); dialog.Close(true); }
+                try { if (oldName is null) await repository.AddRemoteAsync(name.Text ?? string.Empty, url.Text ?? string.Empty, profiles.SelectedItem as AccessProfile, cts.Token); else await repository.EditRemoteAsync(oldName, name.Text ?? string.Empty, url.Text ?? string.Empty, profiles.SelectedItem as AccessProfile, cts.Token); busy = false; dialog.Close(true); }
                 catch (Exception ex) { status.Text = ex.Message; status.Foreground = Brushes.Firebrick; busy = false; save.IsEnabled = true; test.IsEnabled = true; }
             };
             await dialog.ShowDialog(this);
