@@ -4,8 +4,6 @@ namespace AgentOfGitra.Services;
 
 public sealed class MergeService(IGitCliRunner git, IWorkingTreeService workingTree) : GitServiceBase(git), IMergeService
 {
-    private static readonly GitCommandEnvironment NoEditor = new("git", new() { ["GIT_EDITOR"] = ":" });
-
     public async Task<MergePreview> GetMergePreviewAsync(string repositoryPath, string targetBranch, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(targetBranch) || targetBranch.StartsWith('-'))
@@ -80,12 +78,5 @@ public sealed class MergeService(IGitCliRunner git, IWorkingTreeService workingT
         return snapshot.Status.HasConflicts
             ? new MergeResult(MergeOutcome.Conflicts, "Merge stopped because of conflicts. Resolve and stage them, then continue or abort the merge.")
             : new MergeResult(MergeOutcome.Paused, "The merge is paused. Continue or abort it.");
-    }
-
-    private async Task<string> ReadAsync(string repositoryPath, IReadOnlyList<string> arguments, string message, CancellationToken cancellationToken)
-    {
-        var result = await Git.RunAsync(repositoryPath, arguments, null, null, cancellationToken, GitCommandPriority.Visible).ConfigureAwait(false);
-        if (!result.IsSuccess) throw new InvalidOperationException(message);
-        return result.StandardOutput.Trim();
     }
 }

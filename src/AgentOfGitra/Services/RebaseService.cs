@@ -4,8 +4,6 @@ namespace AgentOfGitra.Services;
 
 public sealed class RebaseService(IGitCliRunner git, IWorkingTreeService workingTree) : GitServiceBase(git), IRebaseService
 {
-    private static readonly GitCommandEnvironment NoEditor = new("git", new() { ["GIT_EDITOR"] = ":" });
-
     public async Task<RebasePreview> GetRebasePreviewAsync(string repositoryPath, string target, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(target) || target.StartsWith('-'))
@@ -84,12 +82,5 @@ public sealed class RebaseService(IGitCliRunner git, IWorkingTreeService working
         return snapshot.Status.HasConflicts
             ? new RebaseResult(RebaseOutcome.Conflicts, "Rebase stopped because of conflicts. Resolve and stage them, then continue or abort the rebase.")
             : new RebaseResult(RebaseOutcome.Paused, "The rebase is paused. Continue or abort it.");
-    }
-
-    private async Task<string> ReadAsync(string repositoryPath, IReadOnlyList<string> arguments, string message, CancellationToken cancellationToken)
-    {
-        var result = await Git.RunAsync(repositoryPath, arguments, null, null, cancellationToken, GitCommandPriority.Visible).ConfigureAwait(false);
-        if (!result.IsSuccess) throw new InvalidOperationException(message);
-        return result.StandardOutput.Trim();
     }
 }

@@ -34,7 +34,18 @@ public sealed class GitCommandEnvironment(string executable, Dictionary<string, 
 
 public abstract class GitServiceBase(IGitCliRunner git)
 {
+    /// <summary>Lets git continue a merge, rebase or commit without opening an editor.</summary>
+    protected static readonly GitCommandEnvironment NoEditor = new("git", new() { ["GIT_EDITOR"] = ":" });
+
     protected IGitCliRunner Git { get; } = git;
+
+    /// <summary>Runs a read-only command; a failure throws with the given message.</summary>
+    protected async Task<string> ReadAsync(string repositoryPath, IReadOnlyList<string> arguments, string message, CancellationToken cancellationToken)
+    {
+        var result = await Git.RunAsync(repositoryPath, arguments, null, null, cancellationToken, GitCommandPriority.Visible).ConfigureAwait(false);
+        if (!result.IsSuccess) throw new InvalidOperationException(message);
+        return result.StandardOutput.Trim();
+    }
 
     protected static void EnsureSuccess(GitCommandResult result, string fallbackMessage)
     {
