@@ -139,4 +139,64 @@ public sealed class MainWindowTests
         Assert.NotEmpty(log.All<SelectableTextBlock>().Where(text => text.Text?.StartsWith("git ") == true));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task The_branch_selected_in_the_sidebar_is_checked_out_and_deleted_from_its_menu()
+    {
+        using var repository = TestRepository.Create();
+        repository.Commit("a.txt", "one\n", "first");
+        repository.Git("branch", "topic");
+        repository.Git("branch", "old");
+        Ui.UseSettings(repository.Path);
+        var window = await Ui.OpenAsync();
+        var branches = window.ViewModel().SelectedRepository!.Branches;
+        var tree = window.All<TreeView>().First(view => ReferenceEquals(view.ItemsSource, branches.LocalBranchTree));
+        void Choose(string header) => tree.ContextMenu!.Items.OfType<MenuItem>().First(item => item.Header as string == header)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+
+        tree.SelectedItem = branches.LocalBranchTree.First(node => node.Name == "topic");
+        Choose("Checkout");
+        await Ui.UntilAsync(() => repository.Git("symbolic-ref", "--short", "HEAD").Trim() == "topic" && !branches.IsLoading);
+        tree.SelectedItem = branches.LocalBranchTree.First(node => node.Name == "old");
+        Choose("Delete branch…");
+        (await window.DialogAsync("Delete branch")).Button("Delete").Press();
+
+        await Ui.UntilAsync(() => !repository.Git("branch", "--list", "old").Contains("old") && !branches.IsLoading);
+        await Ui.UntilAsync(() => window.ViewModel().SelectedRepository!.BranchName == "topic");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Stashes_are_created_with_untracked_files_popped_and_dropped()
+    {
+        using var repository = TestRepository.Create();
+        repository.Commit("a.txt", "one\n", "first");
+        repository.Write("a.txt", "two\n");
+        repository.Write("new.txt", "new\n");
+        Ui.UseSettings(repository.Path);
+        var window = await Ui.OpenAsync();
+        var stashes = window.ViewModel().SelectedRepository!.Stashes;
+        window.ViewModel().SelectedRepository!.SelectedSectionIndex = 2;
+        var view = window.All<StashView>().Single();
+        await Ui.UntilAsync(() => view.IsEffectivelyVisible);
+
+        view.All<TextBox>().First(box => box.Watermark == "Stash message (optional)").Text = "work in progress";
+        view.Button("Stash changes").Press();
+        await Ui.UntilAsync(() => stashes.Stashes.Count == 1 && !stashes.IsLoading);
+        Assert.False(File.Exists(Path.Combine(repository.Path, "new.txt")));
+        repository.Write("a.txt", "three\n");
+        view.All<CheckBox>().Single().IsChecked = false;
+        view.Button("Stash changes").Press();
+        await Ui.UntilAsync(() => stashes.Stashes.Count == 2 && !stashes.IsLoading);
+
+        view.All<ListBox>().Single().SelectedIndex = 1;
+        view.Button("Pop").Press();
+        await Ui.UntilAsync(() => stashes.Stashes.Count == 1 && !stashes.IsLoading);
+        Assert.Equal("new\n", repository.Read("new.txt"));
+        view.Button("Drop").Press();
+        view.Button("Confirm Drop").Press();
+        await Ui.UntilAsync(() => stashes.Stashes.Count == 0 && !stashes.IsLoading);
+        Assert.Empty(repository.Git("stash", "list"));
+        window.Close();
+    }
 }

@@ -140,6 +140,12 @@ public sealed class WorkingTreeViewTests
         var resolverView = section.View.All<ConflictResolverView>().Single();
         Assert.True(resolverView.IsEffectivelyVisible);
         var resolver = section.Tree.ConflictResolver!;
+        resolverView.Button("Review and combine…").Press();
+        var editor = await section.Window.DialogAsync("Review conflicting changes");
+        Assert.IsType<ConflictMergeWindow>(editor);
+        Assert.Contains(resolver.ComparisonRows, row => row.RightText == "feature");
+        editor.Close();
+        await editor.ClosedAsync();
         resolverView.All<Button>().First(button => button.Command == resolver.AcceptAllTheirsCommand).Press();
         resolverView.Button("Save resolution").Press();
         await section.SettledAsync(() => !section.Tree.HasConflictFiles && !section.Repository.HasConflicts);
