@@ -52,16 +52,23 @@ public sealed class GitCliRunner(IGitIgnoreProvider? ignoreProvider = null) : IG
             {
                 var outputTask = ReadOutputAsync(process.StandardOutput.BaseStream, token);
                 var errorTask = ReadErrorAsync(process.StandardError, progress, token);
-                if (standardInput is not null)
-                    await process.StandardInput.BaseStream.WriteAsync(standardInput.Bytes, token).ConfigureAwait(false);
-                process.StandardInput.Close();
+                try
+                {
+                    if (standardInput is not null)
+                        await process.StandardInput.BaseStream.WriteAsync(standardInput.Bytes, token).ConfigureAwait(false);
+                    process.StandardInput.Close();
+                }
+                catch (IOException)
+                {
+                    // git stopped reading early; its exit code and error output tell why.
+                }
                 await process.WaitForExitAsync(token).ConfigureAwait(false);
                 var output = await outputTask.ConfigureAwait(false);
                 error = await errorTask.ConfigureAwait(false);
                 exitCode = process.ExitCode;
                 return new GitCommandResult(process.ExitCode, Utf8.GetString(output), error, captureOutputBytes ? output : null);
             }
-            catch (Exception exception) when (exception is OperationCanceledException or IOException)
+            catch (OperationCanceledException exception)
             {
                 canceled = true;
                 if (!process.HasExited) process.Kill(true);
