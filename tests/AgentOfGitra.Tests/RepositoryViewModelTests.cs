@@ -1,4 +1,5 @@
 using AgentOfGitra.Models;
+using Avalonia.Headless.XUnit;
 using AgentOfGitra.Services;
 using AgentOfGitra.ViewModels;
 
@@ -114,7 +115,8 @@ public sealed class RepositoryViewModelTests
         Assert.False(viewModel.IsOperationRunning);
     }
 
-    [Fact]
+    // The main view model posts its command log to Avalonia's UI thread, so it runs on the headless one.
+    [AvaloniaFact]
     public async Task The_main_view_model_loads_saved_repositories_as_tabs_with_their_state()
     {
         using var first = TestRepository.Create();
