@@ -105,7 +105,4 @@ public sealed class BranchService(IGitCliRunner git) : GitServiceBase(git), IBra
         EnsureSuccess(result, "Unable to read branches.");
         return result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
-
-    private async Task RunRequiredAsync(string repositoryPath, IReadOnlyList<string> arguments, string fallbackMessage, CancellationToken cancellationToken) =>
-        EnsureSuccess(await Git.RunAsync(repositoryPath, arguments, null, null, cancellationToken).ConfigureAwait(false), fallbackMessage);
 }

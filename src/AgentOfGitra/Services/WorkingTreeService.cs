@@ -229,10 +229,4 @@ public sealed class WorkingTreeService(IGitCliRunner git) : GitServiceBase(git),
 			_ => throw new InvalidOperationException(result.StandardError.Trim())
 		};
 	}
-
-	private async Task RunRequiredAsync(string repositoryPath, IReadOnlyList<string> arguments, string fallbackMessage, CancellationToken cancellationToken)
-	{
-		GitCommandResult result = await Git.RunAsync(repositoryPath, arguments, cancellationToken: cancellationToken).ConfigureAwait(false);
-		EnsureSuccess(result, fallbackMessage);
-	}
 }

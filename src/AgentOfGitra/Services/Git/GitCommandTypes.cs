@@ -39,6 +39,13 @@ public abstract class GitServiceBase(IGitCliRunner git)
 
     protected IGitCliRunner Git { get; } = git;
 
+    /// <summary>Runs a command that must succeed; a failure throws git's error, else the fallback message.</summary>
+    protected async Task RunRequiredAsync(string repositoryPath, IReadOnlyList<string> arguments, string fallbackMessage, CancellationToken cancellationToken)
+    {
+        GitCommandResult result = await Git.RunAsync(repositoryPath, arguments, cancellationToken: cancellationToken).ConfigureAwait(false);
+        EnsureSuccess(result, fallbackMessage);
+    }
+
     /// <summary>Runs a read-only command; a failure throws with the given message.</summary>
     protected async Task<string> ReadAsync(string repositoryPath, IReadOnlyList<string> arguments, string message, CancellationToken cancellationToken)
     {
