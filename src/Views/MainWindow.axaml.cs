@@ -147,7 +147,7 @@ public partial class MainWindow : Window
     var cancelButton = ToolbarIconButton("Cancel operation", "Cancel operation",
       "M3,1.5 L8,6.5 L13,1.5 L14.5,3 L9.5,8 L14.5,13 L13,14.5 L8,9.5 L3,14.5 L1.5,13 L6.5,8 L1.5,3 Z");
     cancelButton.Bind(Button.CommandProperty, new Binding("SelectedRepository.CancelOperationCommand"));
-    cancelButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedRepository.IsOperationRunning"));
+    cancelButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedRepository.IsOperationRunning") { FallbackValue = false });
     repositoryActions.Children.Add(cancelButton);
 
     var globalActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
 
     var repositoryContent = new ContentControl
     {
-      ContentTemplate = new FuncDataTemplate<RepositoryViewModel>((_, _) => (Control)XamlClosure_9.Build_4(new TemplateServices(this)))
+      ContentTemplate = new FuncDataTemplate<RepositoryViewModel>(repository => repository is not null, (_, _) => (Control)XamlClosure_9.Build_4(new TemplateServices(this)))
     };
     Grid.SetRow(repositoryContent, 1);
     repositoryContent.Bind(ContentControl.ContentProperty, new Binding("SelectedRepository"));

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using AgentOfGitra.Models;
+using AgentOfGitra.Services;
 using AgentOfGitra.ViewModels;
 using AgentOfGitra.Views;
 
@@ -69,6 +70,23 @@ public sealed class MainWindowTests
         Assert.Equal(["Default"], viewModel.Workspaces.Select(w => w.Name));
         await viewModel.FlushWorkspaceSavesAsync();
         Assert.DoesNotContain("Crew", File.ReadAllText(Path.Combine(settings, "workspaces.json")));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Switching_to_a_workspace_that_was_not_active_at_start_loads_its_tabs()
+    {
+        var (first, second) = TwoRepositories();
+        using var _ = first; using var __ = second;
+        var settings = Ui.UseSettings(first.Path, second.Path);
+        await new WorkspaceRegistry(Path.Combine(settings, "workspaces.json")).SaveAsync(new WorkspaceStore(
+            [new WorkspaceEntry("default", "Default", [first.Path]), new WorkspaceEntry("second", "Second", [second.Path])], "second"));
+        var window = await Ui.OpenAsync();
+
+        window.All<ComboBox>().First(box => ReferenceEquals(box.ItemsSource, window.ViewModel().Workspaces)).SelectedIndex = 0;
+
+        await Ui.UntilAsync(() => window.ViewModel().SelectedRepository is { BranchName: "main", TabIsBusy: false });
+        Assert.Contains(window.All<TextBlock>(), text => text.Text == "main");
         window.Close();
     }
 

@@ -9,6 +9,8 @@ using AgentOfGitra.ViewModels;
 using AgentOfGitra.Views;
 
 [assembly: AvaloniaTestApplication(typeof(AgentOfGitra.Tests.Ui))]
+// One application for the run: a git command that ends between two tests must not meet a reset dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AgentOfGitra.Tests;

@@ -486,9 +486,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             _changingWorkspace = false;
         }
         _ = ObserveWorkspaceSave();
-        if (!_suppressSelectionRefresh && SelectedRepository is { } selected)
+        foreach (var repository in Repositories)
         {
-            _ = RefreshWorkspaceRepositoryAsync(selected);
+            _ = RefreshWorkspaceRepositoryAsync(repository);
         }
     }
 

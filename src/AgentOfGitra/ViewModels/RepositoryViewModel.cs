@@ -14,12 +14,6 @@ namespace AgentOfGitra.ViewModels;
 public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
 {
     private static readonly string[] AutomaticIcons = [".gitra/icon.png", "favicon.ico", "public/favicon.ico", "logo.svg", "icon.png"];
-    private static readonly string[] SettingsErrors =
-    [
-        "Could not read from remote repository", "does not appear to be a git repository", "Permission denied",
-        "Authentication failed", "Host key verification failed", "Could not resolve host", "Repository not found",
-        "unable to access", "Identity file"
-    ];
 
     private readonly RepositoryWorkspaceService _workspace;
     private readonly AccessProfileRegistry _accessRegistry;
@@ -82,7 +76,7 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
     [ObservableProperty] private IImage? customBranchIcon;
     [ObservableProperty] private int selectedSectionIndex;
     [ObservableProperty] private bool isRefreshing;
-    [ObservableProperty] private bool isLoading = true;
+    [ObservableProperty] private bool isLoading;
     [ObservableProperty] private string accessStatus = string.Empty;
     [ObservableProperty] private string? tagWarning;
     [ObservableProperty] private string? ioErrorMessage;
@@ -361,7 +355,7 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
         RemoteUrl = remote is null ? string.Empty : await _workspace.GetRemoteUrlAsync(Path, remote);
     }
 
-    /// <summary>Runs a fetch, pull or push with the remote's access profile; a failure the user must fix in the settings raises <see cref="UserError"/>.</summary>
+    /// <summary>Runs a fetch, pull or push with the remote's access profile; a failure raises <see cref="UserError"/>.</summary>
     private async Task RunRemoteAsync(string failureTitle, string successMessage,
         Func<AccessProfile?, CancellationToken, Task> operation, string? remote, CancellationToken cancellationToken = default)
     {
@@ -386,8 +380,7 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
         catch (Exception exception)
         {
             AccessStatus = exception.Message;
-            if (SettingsErrors.Any(text => exception.Message.Contains(text, StringComparison.OrdinalIgnoreCase)))
-                UserError?.Invoke(this, failureTitle, exception.Message);
+            UserError?.Invoke(this, failureTitle, exception.Message);
         }
         finally
         {
