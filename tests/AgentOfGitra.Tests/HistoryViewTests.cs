@@ -81,6 +81,7 @@ public sealed class HistoryViewTests
     public async Task Selecting_a_commit_shows_its_files_and_a_file_diff()
     {
         using var repository = Repository();
+        repository.Git("merge", "-q", "--no-ff", "--no-edit", "side");
         var section = await OpenAsync(repository);
 
         await section.SelectAsync("Fix the parser");
@@ -91,6 +92,13 @@ public sealed class HistoryViewTests
 
         await Ui.UntilAsync(() => section.History.CommitDetail.ChangesText.Contains("+two"));
         Assert.Equal(section.Row("Fix the parser").Hash, section.History.CommitDetail.FullHash);
+
+        // A merge lists only its changes against the first parent.
+        await section.SelectAsync("Merge branch 'side'");
+        await Ui.UntilAsync(() => section.History.CommitDetail.FullHash == section.Row("Merge branch 'side'").Hash && files.ItemCount > 0);
+        Assert.Equal(["side.txt"], section.History.CommitDetail.Files.Select(file => file.Path));
+        files.SelectedIndex = 0;
+        await Ui.UntilAsync(() => section.History.CommitDetail.ChangesText.Contains("+side"));
         section.Window.Close();
     }
 

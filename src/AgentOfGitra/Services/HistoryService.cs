@@ -43,7 +43,7 @@ public sealed class HistoryService(IGitCliRunner git) : GitServiceBase(git), IHi
         CancellationToken cancellationToken = default)
     {
         var result = await Git.RunAsync(repositoryPath,
-            ["diff-tree", "-r", "--root", "--no-commit-id", "--name-status", "-m", "--first-parent", "-z", hash, "--"],
+            ["diff-tree", "-r", "--root", "--no-commit-id", "--name-status", "--diff-merges=first-parent", "-z", hash, "--"],
             null, null, cancellationToken, GitCommandPriority.Visible).ConfigureAwait(false);
         EnsureSuccess(result, "Unable to read the files of the commit.");
         var fields = result.StandardOutput.Split('\0', StringSplitOptions.RemoveEmptyEntries);
