@@ -144,6 +144,12 @@ public sealed class WorkingTreeViewTests
         var editor = await section.Window.DialogAsync("Review conflicting changes");
         Assert.IsType<ConflictMergeWindow>(editor);
         Assert.Contains(resolver.ComparisonRows, row => row.RightText == "feature");
+        var result = editor.All<TextBox>().Single(box => box.AcceptsReturn);
+        editor.All<Button>().First(button => button.Command == resolver.AcceptBlockTheirsCommand).Press();
+        await Ui.UntilAsync(() => result.Text == "feature\n");
+        result.Text += "edited\n";
+        Assert.Equal("feature\nedited\n", resolver.ResultText);
+        Assert.False(resolver.HasRemainingConflicts);
         editor.Close();
         await editor.ClosedAsync();
         resolverView.All<Button>().First(button => button.Command == resolver.AcceptAllTheirsCommand).Press();
