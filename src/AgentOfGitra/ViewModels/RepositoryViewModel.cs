@@ -192,7 +192,6 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
         finally
         {
             IsRefreshing = false;
-            IsLoading = false;
             OnPropertyChanged(nameof(TabIsBusy));
             _refreshLock.Release();
         }
