@@ -379,7 +379,7 @@ namespace AgentOfGitra.Views
             {
                 var rowGrid = new Grid
                 {
-                    RowDefinitions = new RowDefinitions("14,Auto,Auto"),
+                    RowDefinitions = new RowDefinitions("14,Auto,Auto,Auto"),
                     Margin = new Thickness(0)
                 };
 
@@ -444,7 +444,7 @@ namespace AgentOfGitra.Views
                     Foreground = new ImmutableSolidColorBrush(4287736224U),
                     FontSize = 12D
                 };
-                Grid.SetRow(metadataText, 2);
+                Grid.SetRow(metadataText, 3);
                 metadataText.Bind(TextBlock.TextProperty, new Binding("Metadata"));
                 rowGrid.Children.Add(metadataText);
 

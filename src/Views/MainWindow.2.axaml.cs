@@ -95,7 +95,8 @@ public partial class MainWindow : Window
       {
         busy = false;
         save.IsEnabled = test.IsEnabled = !cancellation.IsCancellationRequested;
-        name.IsEnabled = url.IsEnabled = profiles.IsEnabled = true;
+        name.IsEnabled = url.IsEnabled = true;
+        profiles.IsEnabled = account == null;
       }
     }
     cancel.Click += (_, _) => { if (busy) { cancellation.Cancel(); return; } dialog.Close(); };
@@ -243,7 +244,7 @@ public partial class MainWindow : Window
         new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { PrimaryButton("Cancel"), save } }
       } } } };
       if (((StackPanel)((StackPanel)((Border)dialog.Content).Child).Children[5]).Children[0] is Button cancel) cancel.Click += (_, _) => dialog.Close(false);
-      save.Click += async (_, _) => { save.IsEnabled = false; try { await manager.SaveAsync(rules.Text ?? string.Empty, _lifetimeCts.Token); dialog.Close(true); } catch (Exception ex) { error.Text = ex.Message; save.IsEnabled = true; } };
+      save.Click += async (_, _) => { save.IsEnabled = false; try { await manager.SaveAsync(enabled.IsChecked == true ? rules.Text ?? string.Empty : string.Empty, _lifetimeCts.Token); dialog.Close(true); } catch (Exception ex) { error.Text = ex.Message; save.IsEnabled = true; } };
       await dialog.ShowDialog<bool>(this);
     }
 }

@@ -176,6 +176,11 @@ public sealed class MainWindowTests
         Choose("Checkout");
         await Ui.UntilAsync(() => repository.Git("symbolic-ref", "--short", "HEAD").Trim() == "topic" && !branches.IsLoading);
         tree.SelectedItem = branches.LocalBranchTree.First(node => node.Name == "old");
+        var mergeEnabled = new List<bool>();
+        branches.MergeCommand.CanExecuteChanged += (_, _) => mergeEnabled.Add(branches.MergeCommand.CanExecute(null));
+        var refresh = branches.RefreshAsync();
+        Assert.Equal([false], mergeEnabled); // merging is off from the moment another operation starts
+        await refresh;
         Choose("Delete branch…");
         (await window.DialogAsync("Delete branch")).Button("Delete").Press();
 

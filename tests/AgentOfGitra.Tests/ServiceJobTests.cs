@@ -48,6 +48,11 @@ public sealed class ServiceJobTests
         var stagedAdded = stagedFirst.Lines.Select((line, index) => (line, index)).Single(item => item.line.Kind == DiffLineKind.Added).index;
         await workspace.UnstageLinesAsync(repository.Path, stagedFirst, new HashSet<int> { stagedAdded });
         Assert.Empty(repository.Git("diff", "--cached"));
+
+        // A new file's hunk stages its exact content: Windows line endings and no final newline.
+        repository.Write("crlf.txt", "one\r\ntwo");
+        await workspace.StageHunkAsync(repository.Path, (await workspace.GetHunksAsync(repository.Path, await FileAsync(workspace, repository.Path, "crlf.txt"))).Single());
+        Assert.Equal("one\r\ntwo", repository.Git("show", ":crlf.txt"));
     }
 
     [Fact]
@@ -69,6 +74,9 @@ public sealed class ServiceJobTests
         await workspace.StageAsync(repository.Path, ".gitignore");
         await workspace.CommitAsync(repository.Path, "ignore logs");
         var preview = await workspace.GetAmendPreviewAsync(repository.Path);
+        repository.Write("new.txt", "untracked\n");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => // an untracked file is nothing staged to amend with
+            workspace.AmendAsync(repository.Path, preview.HeadHash, "ignore logs", false));
         var amended = await workspace.AmendAsync(repository.Path, preview.HeadHash, "Ignore log files", false);
 
         Assert.Equal("Ignore log files", amended.CurrentMessage.Trim());
@@ -373,14 +381,14 @@ public sealed class ServiceJobTests
         Assert.DoesNotContain("topic", bare.Git("branch", "--list"));
     }
 
-    internal static TestRepository ConflictedRepository()
+    internal static TestRepository ConflictedRepository(string baseText = "base\n", string featureText = "feature\n", string mainText = "main\n")
     {
         var repository = TestRepository.Create();
-        repository.Commit("a.txt", "base\n", "base");
+        repository.Commit("a.txt", baseText, "base");
         repository.Git("checkout", "-q", "-b", "feature");
-        repository.Commit("a.txt", "feature\n", "feature");
+        repository.Commit("a.txt", featureText, "feature");
         repository.Git("checkout", "-q", "main");
-        repository.Commit("a.txt", "main\n", "main");
+        repository.Commit("a.txt", mainText, "main");
         Assert.ThrowsAny<InvalidOperationException>(() => repository.Git("merge", "feature"));
         return repository;
     }

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using AgentOfGitra.Services;
 using AgentOfGitra.ViewModels;
 using AgentOfGitra.Views;
 
@@ -161,6 +162,24 @@ public sealed class WorkingTreeViewTests
         Assert.Equal("feature\n", repository.Read("a.txt"));
         Assert.Equal(2, repository.Git("log", "-1", "--format=%P").Trim().Split(' ').Length);
         section.Window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Starting_over_in_the_resolver_shows_and_resolves_the_first_conflict()
+    {
+        using var repository = ServiceJobTests.ConflictedRepository("1\n2\n3\n4\n5\n6\n7\n", "F1\n2\n3\n4\n5\n6\nF7\n", "M1\n2\n3\n4\n5\n6\nM7\n");
+        var resolver = new ConflictResolverViewModel("a.txt", repository.Path, RepositoryServiceComposition.CreateWorkspace(new GitCliRunner()));
+        await Ui.UntilAsync(() => resolver.CanReviewConflict);
+
+        resolver.NextBlockCommand.Execute(null);
+        resolver.ResultText += "edited\n";
+        resolver.ResetResolution();
+        var shown = resolver.IncomingBlockText;
+        resolver.AcceptBlockTheirsCommand.Execute(null);
+
+        Assert.Equal("F1", shown);
+        Assert.StartsWith("F1\n", resolver.ResultText);
+        resolver.Dispose();
     }
 
     [AvaloniaFact]

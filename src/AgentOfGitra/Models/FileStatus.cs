@@ -5,7 +5,7 @@ public readonly record struct FileStatus(char Index, char Worktree)
     public static readonly FileStatus Untracked = new('?', '?');
 
     public bool HasStagedChanges =>
-        Index is not ' ' and not '.';
+        Index is not ' ' and not '.' and not '?';
 
     public bool HasUnstagedChanges =>
         Worktree is not ' ' and not '.';

@@ -211,12 +211,13 @@ public sealed class WorkingTreeService(IGitCliRunner git) : GitServiceBase(git),
 			return "Select a file inside this untracked directory to view its changes.";
 		var bytes = await File.ReadAllBytesAsync(file, cancellationToken).ConfigureAwait(false);
 		if (bytes.Contains(byte.MinValue)) return $"Binary file: {filePath}";
-		var text = Encoding.UTF8.GetString(bytes).Replace("\r\n", "\n", StringComparison.Ordinal);
+		var text = Encoding.UTF8.GetString(bytes);
 		var lines = text.Length == 0 ? [] : text.Split('\n');
+		var noNewline = lines.Length > 0 && lines[^1].Length > 0 ? "\n\\ No newline at end of file" : string.Empty;
 		if (lines.Length > 0 && lines[^1].Length == 0) lines = lines[..^1];
 		var normalizedPath = filePath.Replace('\\', '/');
 		var added = string.Join('\n', lines.Select(line => "+" + line));
-		return $"diff --git a/{normalizedPath} b/{normalizedPath}\nnew file mode 100644\n--- /dev/null\n+++ b/{normalizedPath}\n@@ -0,0 +1,{lines.Length} @@\n{added}";
+		return $"diff --git a/{normalizedPath} b/{normalizedPath}\nnew file mode 100644\n--- /dev/null\n+++ b/{normalizedPath}\n@@ -0,0 +1,{lines.Length} @@\n{added}{noNewline}";
 	}
 
 	private async Task<bool> HasStagedChangesAsync(string repositoryPath, CancellationToken cancellationToken)

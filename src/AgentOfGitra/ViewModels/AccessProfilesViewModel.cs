@@ -104,10 +104,17 @@ public sealed partial class AccessProfilesViewModel : ViewModelBase
             return;
         }
 
-        await _registry.RemoveProfileAsync(_store, profile.Id, cancellationToken);
-        Profiles.Remove(profile);
-        SelectedProfile = null;
-        StatusMessage = $"Profile '{profile.Name}' deleted. Repositories now use the default Git configuration.";
+        try
+        {
+            await _registry.RemoveProfileAsync(_store, profile.Id, cancellationToken);
+            Profiles.Remove(profile);
+            SelectedProfile = null;
+            StatusMessage = $"Profile '{profile.Name}' deleted. Repositories now use the default Git configuration.";
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            StatusMessage = exception.Message;
+        }
     }
 
     private bool CanDelete => SelectedProfile is not null;

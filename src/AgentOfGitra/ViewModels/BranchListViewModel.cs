@@ -57,6 +57,7 @@ public sealed partial class BranchListViewModel : ViewModelBase, IDisposable
     [NotifyCanExecuteChangedFor(nameof(CreateBranchCommand))]
     [NotifyCanExecuteChangedFor(nameof(ClearBranchSearchCommand))]
     [NotifyCanExecuteChangedFor(nameof(CancelOperationCommand))]
+    [NotifyCanExecuteChangedFor(nameof(MergeCommand))]
     [NotifyPropertyChangedFor(nameof(CanCancelCurrentOperation))]
     private bool isLoading;
 
@@ -546,7 +547,6 @@ public sealed partial class BranchListViewModel : ViewModelBase, IDisposable
     private CancellationTokenSource BeginOperation(CancellationToken cancellationToken)
     {
         _operationCts?.Cancel();
-        _operationCts?.Dispose();
         _operationCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         IsLoading = true;
         OperationStatus = string.Empty;

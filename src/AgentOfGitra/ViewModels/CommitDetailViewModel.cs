@@ -119,7 +119,7 @@ public sealed partial class CommitDetailViewModel : ViewModelBase, IDisposable
         }
         finally
         {
-            IsLoading = false;
+            if (!ct.IsCancellationRequested) IsLoading = false;
         }
     }
 

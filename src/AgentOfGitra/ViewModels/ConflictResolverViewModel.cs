@@ -213,6 +213,7 @@ public sealed partial class ConflictResolverViewModel : ViewModelBase, IDisposab
         ResetComparisonChoices();
         SetProperty(ref _resultText, _initialWorkingCopy);
         UpdateBlocks();
+        NavigateTo(0);
         OnPropertyChanged(nameof(PreviewResultText));
         OperationStatus = string.Empty;
         OnPropertyChanged(nameof(CanResetResolution));

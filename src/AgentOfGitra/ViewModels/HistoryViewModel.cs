@@ -481,7 +481,6 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
     private CancellationTokenSource BeginOperation(CancellationToken cancellationToken)
     {
         _operationCts?.Cancel();
-        _operationCts?.Dispose();
         _operationCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         IsLoading = true;
         OperationIsError = false;

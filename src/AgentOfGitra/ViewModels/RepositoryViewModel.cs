@@ -351,7 +351,8 @@ public sealed partial class RepositoryViewModel : ViewModelBase, IDisposable
 
     private async Task LoadRemoteUrlAsync(string? remote)
     {
-        RemoteUrl = remote is null ? string.Empty : await _workspace.GetRemoteUrlAsync(Path, remote);
+        try { RemoteUrl = remote is null ? string.Empty : await _workspace.GetRemoteUrlAsync(Path, remote); }
+        catch (Exception exception) { (RemoteUrl, AccessStatus) = (string.Empty, exception.Message); }
     }
 
     /// <summary>Runs a fetch, pull or push with the remote's access profile; a failure raises <see cref="UserError"/>.</summary>

@@ -175,7 +175,6 @@ public sealed partial class StashViewModel(string repositoryPath, IStashService 
 
     private CancellationTokenSource BeginOperation(CancellationToken cancellationToken) {
         _operationCts?.Cancel();
-        _operationCts?.Dispose();
         _operationCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         IsLoading = true;

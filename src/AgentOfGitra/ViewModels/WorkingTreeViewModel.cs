@@ -1002,7 +1002,6 @@ public sealed partial class WorkingTreeViewModel : ViewModelBase, IDisposable
     private CancellationTokenSource BeginOperation(CancellationToken cancellationToken)
     {
         _operationCts?.Cancel();
-        _operationCts?.Dispose();
         _operationCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         IsLoading = true;
         OperationIsError = false;

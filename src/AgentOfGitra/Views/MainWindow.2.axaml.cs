@@ -272,6 +272,7 @@ public partial class MainWindow : Window
                 var row = new Border
                 {
                     Padding = new Thickness(8, 4),
+                    Focusable = true,
                     Background = Brushes.Transparent,
                     [!Border.BackgroundProperty] = input[!TemplatedControl.BackgroundProperty],
                     [!Border.BorderBrushProperty] = input[!TemplatedControl.BorderBrushProperty],
@@ -289,8 +290,8 @@ public partial class MainWindow : Window
                 row.KeyDown += (_, e) =>
                 {
                     if (e.Source is not TextBox && e.Key is Key.Enter or Key.Space) { choose(); e.Handled = true; }
-                    else if (e.Source is not TextBox && e.Key == Key.Down) (row.Parent as StackPanel)?.Children.OfType<Border>().FirstOrDefault(b => b != row)?.Focus();
-                    else if (e.Source is not TextBox && e.Key == Key.Up) (row.Parent as StackPanel)?.Children.OfType<Border>().LastOrDefault(b => b != row)?.Focus();
+                    else if (e.Source is not TextBox && e.Key == Key.Down) (row.Parent as StackPanel)?.Children.OfType<Border>().SkipWhile(b => b != row).Skip(1).FirstOrDefault()?.Focus();
+                    else if (e.Source is not TextBox && e.Key == Key.Up) (row.Parent as StackPanel)?.Children.OfType<Border>().TakeWhile(b => b != row).LastOrDefault()?.Focus();
                 };
                 panel.Children.Add(row);
             };

@@ -201,7 +201,7 @@ public sealed class CherryPickService : GitServiceBase, ICherryPickService
 
     private static void ValidateHash(string commitHash)
     {
-        if (string.IsNullOrWhiteSpace(commitHash) || commitHash.Length is < 4 or > 40 ||
+        if (string.IsNullOrWhiteSpace(commitHash) || commitHash.Length is < 4 or > 64 ||
             !commitHash.All(Uri.IsHexDigit))
         {
             throw new ArgumentException("A valid commit hash is required.", nameof(commitHash));
