@@ -6,7 +6,7 @@ namespace AgentOfGitra.Tests;
 /// <summary>Each job through <see cref="RepositoryWorkspaceService"/> as the program composes it.</summary>
 public sealed class ServiceJobTests
 {
-    private static RepositoryWorkspaceService CreateWorkspace() =>
+    internal static RepositoryWorkspaceService CreateWorkspace() =>
         RepositoryServiceComposition.CreateWorkspace(new GitCliRunner());
 
     private static async Task<ChangedFile> FileAsync(RepositoryWorkspaceService workspace, string path, string file) =>

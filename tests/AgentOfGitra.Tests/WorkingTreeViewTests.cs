@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using AgentOfGitra.Services;
 using AgentOfGitra.ViewModels;
 using AgentOfGitra.Views;
 
@@ -168,7 +167,7 @@ public sealed class WorkingTreeViewTests
     public async Task Starting_over_in_the_resolver_shows_and_resolves_the_first_conflict()
     {
         using var repository = ServiceJobTests.ConflictedRepository("1\n2\n3\n4\n5\n6\n7\n", "F1\n2\n3\n4\n5\n6\nF7\n", "M1\n2\n3\n4\n5\n6\nM7\n");
-        var resolver = new ConflictResolverViewModel("a.txt", repository.Path, RepositoryServiceComposition.CreateWorkspace(new GitCliRunner()));
+        var resolver = new ConflictResolverViewModel("a.txt", repository.Path, ServiceJobTests.CreateWorkspace());
         await Ui.UntilAsync(() => resolver.CanReviewConflict);
 
         resolver.NextBlockCommand.Execute(null);
