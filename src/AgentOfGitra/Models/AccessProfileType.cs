@@ -1,0 +1,9 @@
+namespace AgentOfGitra.Models;
+
+public enum AccessProfileType
+{
+    Default,
+    SshKey,
+    SshAgent,
+    Https
+}
