@@ -35,9 +35,9 @@ namespace AgentOfGitra.Views
             var searchBox = new TextBox
             {
                 Watermark = "Search commits, authors, hashes...",
-                Background = new ImmutableSolidColorBrush(4278717965U),
-                BorderBrush = new ImmutableSolidColorBrush(4280893498U),
-                Foreground = new ImmutableSolidColorBrush(4292667874U),
+                Background = new ImmutableSolidColorBrush(0xFF080E0D),
+                BorderBrush = new ImmutableSolidColorBrush(0xFF29403A),
+                Foreground = new ImmutableSolidColorBrush(0xFFDCE9E2),
                 FontSize = 13D
             };
             searchBox.Bind(TextBox.TextProperty, new Binding("SearchQuery"));
@@ -82,7 +82,7 @@ namespace AgentOfGitra.Views
             {
                 Margin = new Thickness(12, 0, 0, 0),
                 Content = "All branches",
-                Foreground = new ImmutableSolidColorBrush(4292667874U),
+                Foreground = new ImmutableSolidColorBrush(0xFFDCE9E2),
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(allBranchesBox, 4);
@@ -92,7 +92,7 @@ namespace AgentOfGitra.Views
             var errorText = new TextBlock
             {
                 Margin = new Thickness(0, 5, 0, 0),
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 12D
             };
             Grid.SetRow(errorText, 1);
@@ -102,7 +102,7 @@ namespace AgentOfGitra.Views
             var headerText = new TextBlock
             {
                 Margin = new Thickness(120, 5, 0, 0),
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 12D
             };
             Grid.SetRow(headerText, 1);
@@ -169,7 +169,7 @@ namespace AgentOfGitra.Views
 
             var commandDataText = new TextBlock
             {
-                Foreground = new ImmutableSolidColorBrush(4293112641U),
+                Foreground = new ImmutableSolidColorBrush(0xFFE3B341),
                 FontSize = 12D,
                 TextWrapping = TextWrapping.Wrap
             };
@@ -179,7 +179,7 @@ namespace AgentOfGitra.Views
 
             var commandPathText = new TextBlock
             {
-                Foreground = new ImmutableSolidColorBrush(4293112641U),
+                Foreground = new ImmutableSolidColorBrush(0xFFE3B341),
                 FontSize = 12D,
                 TextWrapping = TextWrapping.Wrap
             };
@@ -203,11 +203,11 @@ namespace AgentOfGitra.Views
             commandStatusText.Bind(Visual.IsVisibleProperty, new Binding("SelectedGitCommandStatus") { Converter = StringConverters.IsNotNullOrEmpty });
             commandStatusText.Styles.Add(new Style(x => x.OfType<TextBlock>().Class("error"))
             {
-                Setters = { new Setter(TextBlock.ForegroundProperty, new ImmutableSolidColorBrush(4294929259U)) }
+                Setters = { new Setter(TextBlock.ForegroundProperty, new ImmutableSolidColorBrush(0xFFFF6B6B)) }
             });
             commandStatusText.Styles.Add(new Style(x => x.OfType<TextBlock>().Not(y => y.Class("error")))
             {
-                Setters = { new Setter(TextBlock.ForegroundProperty, new ImmutableSolidColorBrush(4285517719U)) }
+                Setters = { new Setter(TextBlock.ForegroundProperty, new ImmutableSolidColorBrush(0xFF6FCF97)) }
             });
             gitCommandInfoPanel.Children.Add(commandStatusText);
 
@@ -233,8 +233,8 @@ namespace AgentOfGitra.Views
 
             var listBorder = new Border
             {
-                Background = new ImmutableSolidColorBrush(4278717965U),
-                BorderBrush = new ImmutableSolidColorBrush(4280893498U),
+                Background = new ImmutableSolidColorBrush(0xFF080E0D),
+                BorderBrush = new ImmutableSolidColorBrush(0xFF29403A),
                 BorderThickness = new Thickness(1, 1, 1, 1)
             };
             layoutGrid.Children.Add(listBorder);
@@ -244,9 +244,9 @@ namespace AgentOfGitra.Views
 
             var columnHeaderBorder = new Border
             {
-                BorderBrush = new ImmutableSolidColorBrush(4280893498U),
+                BorderBrush = new ImmutableSolidColorBrush(0xFF29403A),
                 BorderThickness = new Thickness(0, 0, 0, 1),
-                Background = new ImmutableSolidColorBrush(4278916371U)
+                Background = new ImmutableSolidColorBrush(0xFF0B1513)
             };
             Grid.SetRow(columnHeaderBorder, 0);
             listGrid.Children.Add(columnHeaderBorder);
@@ -261,7 +261,7 @@ namespace AgentOfGitra.Views
             var graphHeader = new TextBlock
             {
                 Text = "GRAPH & SUBJECT",
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 10D,
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -273,7 +273,7 @@ namespace AgentOfGitra.Views
             var authorHeader = new TextBlock
             {
                 Text = "AUTHOR",
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 10D,
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
@@ -284,7 +284,7 @@ namespace AgentOfGitra.Views
             var shaHeader = new TextBlock
             {
                 Text = "SHA",
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 10D,
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
@@ -295,7 +295,7 @@ namespace AgentOfGitra.Views
             var timeHeader = new TextBlock
             {
                 Text = "COMMIT TIME",
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 10D,
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
@@ -309,7 +309,7 @@ namespace AgentOfGitra.Views
 
             var historyList = new ListBox
             {
-                Background = new ImmutableSolidColorBrush(16777215U),
+                Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0, 0, 0, 0),
                 SelectionMode = SelectionMode.Multiple
             };
@@ -385,7 +385,7 @@ namespace AgentOfGitra.Views
 
                 var lanesText = new TextBlock
                 {
-                    Foreground = new ImmutableSolidColorBrush(4290255195U),
+                    Foreground = new ImmutableSolidColorBrush(0xFFB8195B),
                     Margin = new Thickness(0, 0, 8, 0),
                     VerticalAlignment = VerticalAlignment.Center,
                     FontSize = 12D
@@ -420,7 +420,7 @@ namespace AgentOfGitra.Views
 
                 var highlightText = new TextBlock
                 {
-                    Foreground = new ImmutableSolidColorBrush(4293112641U),
+                    Foreground = new ImmutableSolidColorBrush(0xFFE3B341),
                     FontSize = 12D,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     TextWrapping = TextWrapping.NoWrap
@@ -441,7 +441,7 @@ namespace AgentOfGitra.Views
 
                 var metadataText = new TextBlock
                 {
-                    Foreground = new ImmutableSolidColorBrush(4287736224U),
+                    Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                     FontSize = 12D
                 };
                 Grid.SetRow(metadataText, 3);
@@ -454,7 +454,7 @@ namespace AgentOfGitra.Views
 
             var emptyText = new TextBlock
             {
-                Foreground = new ImmutableSolidColorBrush(4287736224U),
+                Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                 FontSize = 13D,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
@@ -475,15 +475,15 @@ namespace AgentOfGitra.Views
             var splitter = new GridSplitter
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                Background = new ImmutableSolidColorBrush(4280893498U)
+                Background = new ImmutableSolidColorBrush(0xFF29403A)
             };
             Grid.SetRow(splitter, 1);
             layoutGrid.Children.Add(splitter);
 
             var detailBorder = new Border
             {
-                Background = new ImmutableSolidColorBrush(4278717965U),
-                BorderBrush = new ImmutableSolidColorBrush(4280893498U),
+                Background = new ImmutableSolidColorBrush(0xFF080E0D),
+                BorderBrush = new ImmutableSolidColorBrush(0xFF29403A),
                 BorderThickness = new Thickness(1, 1, 1, 1)
             };
             Grid.SetRow(detailBorder, 2);

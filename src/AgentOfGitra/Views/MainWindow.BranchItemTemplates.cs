@@ -74,7 +74,7 @@ namespace AgentOfGitra.Views
                 {
                     ColumnDefinitions = new ColumnDefinitions("14,*"),
                     MinHeight = 22,
-                    Background = new ImmutableSolidColorBrush(0x00FFFFFF)
+                    Background = Brushes.Transparent
                 };
                 grid.AddHandler(InputElement.DoubleTappedEvent,
                     new EventHandler<TappedEventArgs>(OnRemoteBranchDoubleTapped),

@@ -17,10 +17,10 @@ namespace AgentOfGitra.Views
             {
                 ColumnDefinitions = new ColumnDefinitions
                 {
-                    new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-                    new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
-                    new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-                    new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+                    new ColumnDefinition(GridLength.Auto),
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Auto),
+                    new ColumnDefinition(GridLength.Auto)
                 },
                 MinWidth = 100.0,
                 MaxWidth = 310.0,
@@ -41,7 +41,7 @@ namespace AgentOfGitra.Views
                 MaxWidth = 170.0,
                 FontSize = 12.0,
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = new ImmutableSolidColorBrush(4294113267u),
+                Foreground = new ImmutableSolidColorBrush(0xFFF2F7F3),
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(branchTextBlock, 1);
@@ -60,7 +60,7 @@ namespace AgentOfGitra.Views
             var dirtyIndicator = new TextBlock
             {
                 Text = "●",
-                Foreground = new ImmutableSolidColorBrush(4290373120u),
+                Foreground = new ImmutableSolidColorBrush(0xFFB9E600),
                 FontSize = 11.0
             };
             dirtyIndicator.Bind(IsVisibleProperty, new Binding("HasUncommittedChanges"));
@@ -69,7 +69,7 @@ namespace AgentOfGitra.Views
 
             var behindIndicator = new TextBlock
             {
-                Foreground = new ImmutableSolidColorBrush(4285581296u),
+                Foreground = new ImmutableSolidColorBrush(0xFF70C7F0),
                 FontSize = 11.0
             };
             behindIndicator.Bind(TextBlock.TextProperty, new Binding("BehindCount") { StringFormat = "↓{0}" });
@@ -79,7 +79,7 @@ namespace AgentOfGitra.Views
 
             var aheadIndicator = new TextBlock
             {
-                Foreground = new ImmutableSolidColorBrush(4285581296u),
+                Foreground = new ImmutableSolidColorBrush(0xFF70C7F0),
                 FontSize = 11.0
             };
             aheadIndicator.Bind(TextBlock.TextProperty, new Binding("AheadCount") { StringFormat = "↑{0}" });
@@ -90,7 +90,7 @@ namespace AgentOfGitra.Views
             var conflictIndicator = new TextBlock
             {
                 Text = "⚠",
-                Foreground = new ImmutableSolidColorBrush(4294949449u),
+                Foreground = new ImmutableSolidColorBrush(0xFFFFBA49),
                 FontSize = 12.0
             };
             conflictIndicator.Bind(IsVisibleProperty, new Binding("HasConflicts"));
@@ -100,7 +100,7 @@ namespace AgentOfGitra.Views
             var operationIndicator = new TextBlock
             {
                 Text = "⏳",
-                Foreground = new ImmutableSolidColorBrush(4292667874u),
+                Foreground = new ImmutableSolidColorBrush(0xFFDCE9E2),
                 FontSize = 11.0
             };
             operationIndicator.Bind(IsVisibleProperty, new Binding("IsOperationActive"));
@@ -110,7 +110,7 @@ namespace AgentOfGitra.Views
             var ioErrorIndicator = new TextBlock
             {
                 Text = "✖",
-                Foreground = new ImmutableSolidColorBrush(4294938496u),
+                Foreground = new ImmutableSolidColorBrush(0xFFFF8F80),
                 FontSize = 11.0
             };
             ioErrorIndicator.Bind(IsVisibleProperty, new Binding("HasIoError"));
@@ -125,7 +125,7 @@ namespace AgentOfGitra.Views
                 MinWidth = 0.0,
                 MinHeight = 0.0,
                 Padding = new Avalonia.Thickness(0.0),
-                Background = new ImmutableSolidColorBrush(16777215u),
+                Background = Brushes.Transparent,
                 BorderThickness = new Avalonia.Thickness(0.0),
                 VerticalContentAlignment = VerticalAlignment.Center,
                 HorizontalContentAlignment = HorizontalAlignment.Center
@@ -139,7 +139,7 @@ namespace AgentOfGitra.Views
             {
                 Width = 10.0,
                 Height = 10.0,
-                Foreground = new ImmutableSolidColorBrush(4292667874u),
+                Foreground = new ImmutableSolidColorBrush(0xFFDCE9E2),
                 Data = Geometry.Parse("M3,1.5 L8,6.5 L13,1.5 L14.5,3 L9.5,8 L14.5,13 L13,14.5 L8,9.5 L3,14.5 L1.5,13 L6.5,8 L1.5,3 Z")
             };
             closeTabButton.Content = closeIcon;

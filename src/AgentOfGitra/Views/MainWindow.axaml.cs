@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         var content = inner.Parent is Grid { RowDefinitions.Count: 2 } split ? split : inner;
         if (content.Parent is not Grid grid || grid.RowDefinitions.Count != 5) return;
         grid.RowDefinitions[Grid.GetRow(content)].Height = (sender as ToggleButton)?.IsChecked == true
-            ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+            ? GridLength.Star : GridLength.Auto;
         (grid as PanelLayoutGrid)?.Capture();
     }
 
