@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     private static readonly Avalonia.Controls.Templates.FuncTemplate<Panel?> HorizontalItemsPanel =
         new(() => new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal });
 
-    private async void Configuration(object? _, RoutedEventArgs __)
+    private async void OpenGlobalIgnoreRules(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel viewModel)
             return;

@@ -162,7 +162,7 @@ public partial class MainWindow : Window
     globalActions.Children.Add(searchButton);
 
     var ignoreButton = ToolbarTextButton("Ignore", "Gitra global ignore rules");
-    ignoreButton.Click += Configuration;
+    ignoreButton.Click += OpenGlobalIgnoreRules;
     globalActions.Children.Add(ignoreButton);
 
     var commandLogButton = ToolbarIconButton("Git command log", "Git command log",
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
 
     var repositoryContent = new ContentControl
     {
-      ContentTemplate = new FuncDataTemplate<RepositoryViewModel>(repository => repository is not null, (_, _) => (Control)XamlClosure_9.Build_4(new TemplateServices(this)))
+      ContentTemplate = new FuncDataTemplate<RepositoryViewModel>(repository => repository is not null, (_, _) => RepositoryContentTemplate.Build(new TemplateServices(this)))
     };
     Grid.SetRow(repositoryContent, 1);
     repositoryContent.Bind(ContentControl.ContentProperty, new Binding("SelectedRepository"));

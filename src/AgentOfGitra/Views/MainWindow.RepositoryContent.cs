@@ -1,8 +1,6 @@
-#pragma warning disable 1591
-
 namespace AgentOfGitra.Views
 {
-    using global::System;
+    using System;
     using Avalonia;
     using Avalonia.Controls;
     using Avalonia.Controls.Primitives;
@@ -19,13 +17,13 @@ namespace AgentOfGitra.Views
     using AgentOfGitra.ViewModels;
     
     
-    public partial class MainWindow : global::Avalonia.Controls.Window
+    public partial class MainWindow : Window
     {
         
-        private partial class XamlClosure_9
+        private static class RepositoryContentTemplate
         {
             
-            public static object Build_4(global::System.IServiceProvider provider)
+            public static Control Build(IServiceProvider provider)
             {
                 var root = (MainWindow)((IRootObjectProvider)provider.GetService(typeof(IRootObjectProvider))!).RootObject;
                 var nameScope = provider.GetService(typeof(INameScope)) as INameScope;
@@ -46,7 +44,7 @@ namespace AgentOfGitra.Views
                 {
                     toggle.HorizontalAlignment = HorizontalAlignment.Stretch;
                     toggle.Padding = new Thickness(4, 3, 4, 3);
-                    toggle.Background = new ImmutableSolidColorBrush(4279245851u);
+                    toggle.Background = new ImmutableSolidColorBrush(0xFF101C1B);
                 }
 
                 MenuItem CreateMenuItem(string header, EventHandler<RoutedEventArgs> onClick)
@@ -78,8 +76,8 @@ namespace AgentOfGitra.Views
                 // Header bar
                 var headerBorder = new Border
                 {
-                    Background = new ImmutableSolidColorBrush(4279047957u),
-                    BorderBrush = new ImmutableSolidColorBrush(4280893498u),
+                    Background = new ImmutableSolidColorBrush(0xFF0D1715),
+                    BorderBrush = new ImmutableSolidColorBrush(0xFF29403A),
                     BorderThickness = new Thickness(0, 0, 0, 1)
                 };
                 rootGrid.Children.Add(headerBorder);
@@ -96,7 +94,7 @@ namespace AgentOfGitra.Views
                 var titleText = new TextBlock
                 {
                     FontSize = 12,
-                    Foreground = new ImmutableSolidColorBrush(4285060776u),
+                    Foreground = new ImmutableSolidColorBrush(0xFF68D6A8),
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
@@ -105,7 +103,7 @@ namespace AgentOfGitra.Views
                 var repositoryNameText = new TextBlock
                 {
                     FontSize = 12,
-                    Foreground = new ImmutableSolidColorBrush(4287736224u),
+                    Foreground = new ImmutableSolidColorBrush(0xFF91A9A0),
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 repositoryNameText.Bind(TextBlock.TextProperty, new Binding("RepositoryName"));
@@ -115,7 +113,7 @@ namespace AgentOfGitra.Views
                 {
                     Text = "Conflicts",
                     FontSize = 11,
-                    Foreground = new ImmutableSolidColorBrush(4294929259u),
+                    Foreground = new ImmutableSolidColorBrush(0xFFFF6B6B),
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 conflictsText.Bind(Visual.IsVisibleProperty, new Binding("HasConflicts"));
@@ -124,7 +122,7 @@ namespace AgentOfGitra.Views
                 var aheadText = new TextBlock
                 {
                     FontSize = 11,
-                    Foreground = new ImmutableSolidColorBrush(4285517719u),
+                    Foreground = new ImmutableSolidColorBrush(0xFF6FCF97),
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 aheadText.Bind(TextBlock.TextProperty, new Binding("AheadCount") { StringFormat = "↑{0}" });
@@ -134,7 +132,7 @@ namespace AgentOfGitra.Views
                 var behindText = new TextBlock
                 {
                     FontSize = 11,
-                    Foreground = new ImmutableSolidColorBrush(4294948972u),
+                    Foreground = new ImmutableSolidColorBrush(0xFFFFB86C),
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 behindText.Bind(TextBlock.TextProperty, new Binding("BehindCount") { StringFormat = "↓{0}" });
@@ -144,7 +142,7 @@ namespace AgentOfGitra.Views
                 var tagWarningText = new TextBlock
                 {
                     FontSize = 10,
-                    Foreground = new ImmutableSolidColorBrush(4294948972u),
+                    Foreground = new ImmutableSolidColorBrush(0xFFFFB86C),
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
                 tagWarningText.Bind(TextBlock.TextProperty, new Binding("TagWarning"));
@@ -162,7 +160,7 @@ namespace AgentOfGitra.Views
 
                 var sidebarBorder = new Border
                 {
-                    Background = new ImmutableSolidColorBrush(4278717965u),
+                    Background = new ImmutableSolidColorBrush(0xFF080E0D),
                     BorderThickness = new Thickness(0)
                 };
                 sidebarLayout.Children.Add(sidebarBorder);
@@ -176,7 +174,7 @@ namespace AgentOfGitra.Views
 
                 var sectionList = new ListBox
                 {
-                    Background = new ImmutableSolidColorBrush(16777215u),
+                    Background = Brushes.Transparent,
                     BorderThickness = new Thickness(0)
                 };
                 sectionList.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedSectionIndex"));
@@ -204,7 +202,7 @@ namespace AgentOfGitra.Views
 
                 var refFilterInfoText = new TextBlock
                 {
-                    Foreground = new ImmutableSolidColorBrush(4294938496u),
+                    Foreground = new ImmutableSolidColorBrush(0xFFFF8F80),
                     FontSize = 11,
                     TextWrapping = TextWrapping.Wrap,
                     MaxHeight = 32,
@@ -253,7 +251,7 @@ namespace AgentOfGitra.Views
                 ScrollViewer.SetVerticalScrollBarVisibility(localBranchTree, ScrollBarVisibility.Auto);
                 localBranchTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Branches.LocalBranchTree"));
                 localBranchTree.Bind(TreeView.SelectedItemProperty, new Binding("Branches.SelectedBranchNode"));
-                localBranchTree.Background = new ImmutableSolidColorBrush(16777215u);
+                localBranchTree.Background = Brushes.Transparent;
                 localBranchTree.BorderThickness = new Thickness(0);
                 localBranchTree.PointerPressed += root.OnBranchPointerPressed;
                 localBranchTree.DoubleTapped += root.OnBranchDoubleTapped;
@@ -273,7 +271,7 @@ namespace AgentOfGitra.Views
                 var localRemoteSplitter = new GridSplitter
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
-                    Background = new ImmutableSolidColorBrush(4280893498u),
+                    Background = new ImmutableSolidColorBrush(0xFF29403A),
                     ResizeDirection = GridResizeDirection.Rows
                 };
                 Grid.SetRow(localRemoteSplitter, 1);
@@ -309,7 +307,7 @@ namespace AgentOfGitra.Views
                 ScrollViewer.SetVerticalScrollBarVisibility(remoteBranchTree, ScrollBarVisibility.Auto);
                 remoteBranchTree.Bind(Visual.IsVisibleProperty, new Binding("IsChecked") { Source = remoteRefsToggle });
                 remoteBranchTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Branches.RemoteBranchTree"));
-                remoteBranchTree.Background = new ImmutableSolidColorBrush(16777215u);
+                remoteBranchTree.Background = Brushes.Transparent;
                 remoteBranchTree.BorderThickness = new Thickness(0);
                 var remoteBranchMenu = new ContextMenu();
                 remoteBranchMenu.Items.Add(CreateMenuItem("Create branch…", root.CreateBranchFromRemote));
@@ -327,7 +325,7 @@ namespace AgentOfGitra.Views
                 var remoteTagSplitter = new GridSplitter
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
-                    Background = new ImmutableSolidColorBrush(4280893498u),
+                    Background = new ImmutableSolidColorBrush(0xFF29403A),
                     ResizeDirection = GridResizeDirection.Rows
                 };
                 Grid.SetRow(remoteTagSplitter, 3);
@@ -348,7 +346,7 @@ namespace AgentOfGitra.Views
                 ScrollViewer.SetHorizontalScrollBarVisibility(tagTree, ScrollBarVisibility.Auto);
                 ScrollViewer.SetVerticalScrollBarVisibility(tagTree, ScrollBarVisibility.Auto);
                 tagTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Branches.TagTree"));
-                tagTree.Background = new ImmutableSolidColorBrush(16777215u);
+                tagTree.Background = Brushes.Transparent;
                 tagTree.BorderThickness = new Thickness(0);
                 tagTree.Styles.Add(CreateRefItemStyle());
                 tagTree.ItemTemplate = CreateRefTemplate(_ => root.CreatePlainBranchItemTemplate().Build(null)!);
@@ -357,7 +355,7 @@ namespace AgentOfGitra.Views
                 var sidebarSplitter = new GridSplitter
                 {
                     VerticalAlignment = VerticalAlignment.Stretch,
-                    Background = new ImmutableSolidColorBrush(16777215u),
+                    Background = Brushes.Transparent,
                     ResizeDirection = GridResizeDirection.Columns
                 };
                 Grid.SetColumn(sidebarSplitter, 1);
@@ -366,7 +364,7 @@ namespace AgentOfGitra.Views
                 var sidebarDivider = new Border
                 {
                     Width = 1,
-                    Background = new ImmutableSolidColorBrush(4280893498u),
+                    Background = new ImmutableSolidColorBrush(0xFF29403A),
                     IsHitTestVisible = false
                 };
                 Grid.SetColumn(sidebarDivider, 1);

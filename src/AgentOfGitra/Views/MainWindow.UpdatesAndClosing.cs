@@ -12,7 +12,7 @@ namespace AgentOfGitra.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>What <see cref="XamlClosure_9.Build_4"/> and its deferred templates ask of the XAML runtime: this window as root, a name scope of their own.</summary>
+    /// <summary>What <see cref="RepositoryContentTemplate.Build"/> and its deferred templates ask of the XAML runtime: this window as root, a name scope of their own.</summary>
     private sealed class TemplateServices(MainWindow root) : IServiceProvider, IRootObjectProvider, IAvaloniaXamlIlParentStackProvider
     {
         private readonly NameScope _scope = new();
