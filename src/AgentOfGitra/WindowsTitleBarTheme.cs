@@ -17,8 +17,8 @@ internal static class WindowsTitleBarTheme
             const int immersiveDarkMode = 1;
             const int useImmersiveDarkMode = 20;
             const int useImmersiveDarkModeLegacy = 19;
-            const int borderColorAttribute = 35;
-            const int captionColorAttribute = 36;
+            const int captionColorAttribute = 35;
+            const int textColorAttribute = 36;
 
             var useDark = immersiveDarkMode;
             if (DwmSetWindowAttribute(
@@ -34,17 +34,17 @@ internal static class WindowsTitleBarTheme
                     sizeof(int));
             }
 
-            var borderColor = 0x001B1C10; // BGR for #101C1B
-            var captionColor = 0x00E2E9DC; // BGR for #DCE9E2
-            DwmSetWindowAttribute(
-                windowHandle,
-                borderColorAttribute,
-                ref borderColor,
-                sizeof(int));
+            var captionColor = 0x001B1C10; // BGR for #101C1B
+            var textColor = 0x00E2E9DC; // BGR for #DCE9E2
             DwmSetWindowAttribute(
                 windowHandle,
                 captionColorAttribute,
                 ref captionColor,
+                sizeof(int));
+            DwmSetWindowAttribute(
+                windowHandle,
+                textColorAttribute,
+                ref textColor,
                 sizeof(int));
         }
         catch (Exception exception) when (
