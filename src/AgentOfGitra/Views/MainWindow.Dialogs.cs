@@ -69,7 +69,7 @@ public partial class MainWindow : Window
       };
     async Task BeginAsync(bool testing)
     {
-      if (!(!busy && profiles.SelectedItem is AccessProfile profile)) return;
+      if (busy || profiles.SelectedItem is not AccessProfile profile) return;
       busy = true; save.IsEnabled = test.IsEnabled = false; name.IsEnabled = url.IsEnabled = profiles.IsEnabled = false;
       status.Foreground = Brush.Parse("#91A9A0"); status.Text = testing ? "Testing connection…" : "Saving…";
       try
@@ -237,13 +237,14 @@ public partial class MainWindow : Window
       var enabled = new CheckBox { Content = "Use the global ignore list", IsChecked = manager.Rules.Length > 0 };
       var rules = new TextBox { AcceptsReturn = true, Text = manager.Rules, MinHeight = 180, MaxHeight = 320, TextWrapping = TextWrapping.NoWrap };
       var error = new TextBlock { Foreground = Brush.Parse("#FF8F80"), TextWrapping = TextWrapping.Wrap };
+      var cancel = PrimaryButton("Cancel");
       var save = PrimaryButton("Save", primary: true);
       var dialog = new Window { Title = "Global Ignore Rules", Width = 700, SizeToContent = SizeToContent.Height, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush.Parse("#1C282D"), Content = new Border { Padding = new Thickness(22), Child = new StackPanel { Spacing = 16, Children = {
         new TextBlock { Text = "Global ignore rules", FontSize = 28, FontWeight = FontWeight.Bold }, enabled, rules,
         new TextBlock { Text = "Enter one Git pattern per line. Empty lines are ignored, and # comments follow normal .gitignore behavior.", TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse("#91A9A0") }, error,
-        new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { PrimaryButton("Cancel"), save } }
+        new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, save } }
       } } } };
-      if (((StackPanel)((StackPanel)((Border)dialog.Content).Child).Children[5]).Children[0] is Button cancel) cancel.Click += (_, _) => dialog.Close(false);
+      cancel.Click += (_, _) => dialog.Close(false);
       save.Click += async (_, _) => { save.IsEnabled = false; try { await manager.SaveAsync(enabled.IsChecked == true ? rules.Text ?? string.Empty : string.Empty, _lifetimeCts.Token); dialog.Close(true); } catch (Exception ex) { error.Text = ex.Message; save.IsEnabled = true; } };
       await dialog.ShowDialog<bool>(this);
     }
