@@ -1,4 +1,5 @@
 using AgentOfGitra.Models;
+using AgentOfGitra.Views;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +26,7 @@ public sealed class CommitGraphRowViewModel : ViewModelBase
     public int Color => _row.Color;
     public int LaneCount => _row.LaneCount;
     public IReadOnlyList<GraphSegment> Segments => _row.Segments;
-    public double GraphWidth => Math.Max(1, _row.LaneCount) * 18d;
+    public double GraphWidth => Math.Max(1, _row.LaneCount) * CommitGraphCanvas.LaneWidth;
     public IReadOnlyList<RefNameBadgeViewModel> RefNameBadges { get; }
 
     public CommitGraphRowViewModel(CommitGraphRow row)

@@ -117,8 +117,8 @@ public sealed partial class HistoryViewModel : ViewModelBase, IDisposable
     public string SearchSummary => IsLoading ? "Loading commits"
         : string.IsNullOrWhiteSpace(SearchQuery) ? $"{GraphRows.Count} recent commit{(GraphRows.Count == 1 ? string.Empty : "s")}"
         : GraphRows.Count == 1 ? "1 matching commit"
-        : GraphRows.Count < 500 ? $"{GraphRows.Count} matching commits"
-        : $"First {500} matching commits";
+        : GraphRows.Count < RepositoryWorkspaceService.MaxSearchResults ? $"{GraphRows.Count} matching commits"
+        : $"First {RepositoryWorkspaceService.MaxSearchResults} matching commits";
     public bool CanCancelCurrentOperation => IsLoading && _operationCts is not null;
 
     public HistoryViewModel(string repositoryPath, RepositoryWorkspaceService workspace)
