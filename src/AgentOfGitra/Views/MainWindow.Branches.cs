@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         {
             MergePreview? preview = await repository.Branches.PreviewRemoteMergeAsync(remote);
             if (preview is null) { await ShowBranchErrorAsync(repository.Branches); return; }
-            if (preview is not null && await ShowBranchDialog("Merge branches", new Control[] { new TextBlock { Text = $"Merge {preview.CommitCount} commit(s) from '{remote}' into '{preview.CurrentBranch}'?", TextWrapping = TextWrapping.Wrap } }, "Merge"))
+            if (await ShowBranchDialog("Merge branches", new Control[] { new TextBlock { Text = $"Merge {preview.CommitCount} commit(s) from '{remote}' into '{preview.CurrentBranch}'?", TextWrapping = TextWrapping.Wrap } }, "Merge"))
             {
                 await repository.Branches.MergeRemoteAsync(preview);
                 await ShowBranchErrorAsync(repository.Branches);
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
         {
             RemoteBranchTarget? target = await repository.Branches.PreviewRemoteDeleteAsync(remote);
             if (target is null) { await ShowBranchErrorAsync(repository.Branches); return; }
-            if (target is not null && await ShowBranchDialog("Delete remote branch", new Control[] { new TextBlock { Text = $"Delete '{target.RemoteRef}' from remote '{target.Remote}'? This affects everyone using the branch. Local branches will remain.", TextWrapping = TextWrapping.Wrap } }, "Delete"))
+            if (await ShowBranchDialog("Delete remote branch", new Control[] { new TextBlock { Text = $"Delete '{target.RemoteRef}' from remote '{target.Remote}'? This affects everyone using the branch. Local branches will remain.", TextWrapping = TextWrapping.Wrap } }, "Delete"))
             {
                 await repository.Branches.DeleteRemoteAsync(target, repository.ProfileForRemote(target.Remote));
                 await ShowBranchErrorAsync(repository.Branches);
